@@ -198,32 +198,7 @@ internal static class Lyrics
         List<float> ts = new List<float>();
         List<string> tx = new List<string>();
 
-        if (!plain)
-        {
-            for (int i = 0; i < raw.Length; i++)
-            {
-                string line = raw[i];
-                if (string.IsNullOrEmpty(line)) continue;
-                List<float> stamps = new List<float>();
-                int p = 0;
-                // "[00:12.00][01:30.00]text" yields two entries with the same text.
-                while (p < line.Length && line[p] == '[')
-                {
-                    int close = line.IndexOf(']', p);
-                    if (close < 0) break;
-                    float sec;
-                    if (TryParseTag(line.Substring(p + 1, close - p - 1), out sec)) stamps.Add(sec);
-                    p = close + 1;
-                }
-                string text = p > 0 ? line.Substring(p).Trim() : "";
-                if (stamps.Count == 0) continue; // metadata tag ([ti:], [ar:]) or blank
-                for (int k = 0; k < stamps.Count; k++)
-                {
-                    ts.Add(stamps[k]);
-                    tx.Add(text);
-                }
-            }
-        }
+        if (!plain) Stamps(raw, ts, tx);
 
         // A .lrc without any valid stamp falls back to plain lines.
         if (ts.Count == 0)
@@ -255,6 +230,46 @@ internal static class Lyrics
         _s = new string[n];
         for (int i = 0; i < n; i++) { _t[i] = ts[ord[i]]; _s[i] = tx[ord[i]]; }
         _plainDur = new float[0];
+    }
+
+    // Timed entries of LRC lines: every [mm:ss.xx] stamp gives one (time, text) pair, in file order.
+    private static void Stamps(string[] raw, List<float> ts, List<string> tx)
+    {
+        for (int i = 0; i < raw.Length; i++)
+        {
+            string line = raw[i];
+            if (string.IsNullOrEmpty(line)) continue;
+            List<float> stamps = new List<float>();
+            int p = 0;
+            // "[00:12.00][01:30.00]text" yields two entries with the same text.
+            while (p < line.Length && line[p] == '[')
+            {
+                int close = line.IndexOf(']', p);
+                if (close < 0) break;
+                float sec;
+                if (TryParseTag(line.Substring(p + 1, close - p - 1), out sec)) stamps.Add(sec);
+                p = close + 1;
+            }
+            string text = p > 0 ? line.Substring(p).Trim() : "";
+            if (stamps.Count == 0) continue; // metadata tag ([ti:], [ar:]) or blank
+            for (int k = 0; k < stamps.Count; k++)
+            {
+                ts.Add(stamps[k]);
+                tx.Add(text);
+            }
+        }
+    }
+
+    // Timed lines of an LRC text, sorted by time (ties keep file order). Used for lyrics that arrive as text.
+    internal static List<KeyValuePair<float, string>> TimedLines(string text)
+    {
+        var ts = new List<float>();
+        var tx = new List<string>();
+        Stamps((text ?? "").Replace("\r", "").Split('\n'), ts, tx);
+        var r = new List<KeyValuePair<float, string>>();
+        for (int i = 0; i < ts.Count; i++) r.Add(new KeyValuePair<float, string>(ts[i], tx[i]));
+        // OrderBy is stable, so lines sharing a stamp stay in their written order.
+        return System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderBy(r, kv => kv.Key));
     }
 
     private static bool TryParseTag(string tag, out float sec)

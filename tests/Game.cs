@@ -4,6 +4,7 @@ using System.Text;
 using BepInEx;
 using BigWalkRadioMusic;
 using UnityEngine;
+using Xunit;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -14,6 +15,7 @@ static class Game
 
     static Game()
     {
+        _ = Service.Server;   // every web request of the plugin goes to the lyric-service stand-in
         Paths.SetGameRoot(Root);
         new Plugin().Load();
         Cam = new GameObject("Main Camera").AddComponent<Camera>();
@@ -36,6 +38,39 @@ static class Game
         while (sw.Elapsed.TotalSeconds < timeout) { if (cond()) return true; Frame(); }
         return cond();
     }
+
+    public static void Key(KeyCode k) { Frames.Press(k); Frame(); Frame(); }
+
+    /// <summary>The next button/toggle with this text is clicked, as the host's `click`.</summary>
+    public static void Click(string text) { Gui.Click(text); Frame(); Frame(); }
+
+    public static void Slide(string label, float v) { Gui.Slide(label, v); Frame(); Frame(); }
+
+    public static bool PanelOpen => Screen.Contains("7.1.4 影院") || Screen.Contains("7.1.4 Theater");
+    public static void OpenPanel() { Frame(); if (!PanelOpen) Key(KeyCode.F9); }
+    public static void ClosePanel() { Frame(); if (PanelOpen) Key(KeyCode.F9); }
+
+    /// <summary>Puts a file in the music folder (WAV made here, or a copy of tests/data) and rescans from the panel.</summary>
+    public static void Track(string name, float seconds = 4f, bool thumps = false, bool silent = false)
+    {
+        string dst = Path.Combine(MusicDir, name);
+        string data = Path.Combine(AppContext.BaseDirectory, "data", "tone3" + Path.GetExtension(name));
+        if (name.EndsWith(".wav")) Wav(dst, seconds, thumps, silent); else File.Copy(data, dst, true);
+        OpenPanel();
+        Click("重新扫描音乐目录");
+    }
+
+    public static void Lrc(string name, string text) => File.WriteAllText(Path.Combine(MusicDir, name), text);
+
+    /// <summary>Clicks the panel's button for a track and waits until it plays.</summary>
+    public static void Play(string stem)
+    {
+        OpenPanel();
+        Click(". " + stem);
+        Assert.True(Until(() => RadioSync.NowPlaying == stem && AtmosRig.Playing), "not playing: " + stem);
+    }
+
+    public static AudioSource Src(string id) => Frames.Sources.First(s => s.name == "BigWalkAtmos_" + id);
 
     /// <summary>Text drawn in the last GUI pass.</summary>
     public static string Screen => string.Join("\n", Gui.LastPass.Select(i => i.Text));

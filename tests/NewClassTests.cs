@@ -76,23 +76,23 @@ public class NeteaseLyricsTests
         Assert.Equal(new[] { "first", "second", "third" }, NeteaseLyrics.LinesOf("7101").Select(kv => kv.Value));
         Assert.Equal(1f, NeteaseLyrics.LinesOf("7101")[0].Key);
 
-        int before = Service.Server.Requests;
+        int before = Service.Server.Hits.GetValueOrDefault("/api/song/lyric");
         NeteaseLyrics.Want("7101");
         NeteaseLyrics.Want("7102");
         NeteaseLyrics.Want("7102");
         Assert.True(Game.Until(() => { NeteaseLyrics.Tick(); return NeteaseLyrics.Status.Contains("没有歌词"); }));
         Game.Run(0.3f);
         NeteaseLyrics.Tick();
-        Assert.Equal(before + 1, Service.Server.Requests);
+        Assert.Equal(before + 1, Service.Server.Hits.GetValueOrDefault("/api/song/lyric"));
         Assert.Null(NeteaseLyrics.LinesOf("7102"));
 
         NeteaseLyrics.Want("7102");
         NeteaseLyrics.Tick();
-        Assert.Equal(before + 1, Service.Server.Requests);
+        Assert.Equal(before + 1, Service.Server.Hits.GetValueOrDefault("/api/song/lyric"));
         NeteaseLyrics.Reset();
         Assert.Null(NeteaseLyrics.LinesOf("7101"));
         NeteaseLyrics.Want("7199");
         Assert.True(Game.Until(() => { NeteaseLyrics.Tick(); return NeteaseLyrics.Status.Contains("失败"); }));
-        Assert.Equal(before + 2, Service.Server.Requests);
+        Assert.Equal(before + 2, Service.Server.Hits.GetValueOrDefault("/api/song/lyric"));
     }
 }

@@ -10,8 +10,8 @@ public sealed class Server : IDisposable
     readonly HttpListener _http = new HttpListener();
     readonly string _dir;
     public int Port { get; }
-    /// <summary>How many requests were answered (all paths).</summary>
-    public int Requests;
+    /// <summary>How many requests each path was asked.</summary>
+    public readonly System.Collections.Concurrent.ConcurrentDictionary<string, int> Hits = new();
 
     public Server(string catalogDir, int port)
     {
@@ -35,10 +35,10 @@ public sealed class Server : IDisposable
 
     void Answer(HttpListenerContext ctx)
     {
-        Interlocked.Increment(ref Requests);
         var q = ctx.Request.QueryString;
         var songs = Catalog.Load(_dir);
         string path = ctx.Request.Url.AbsolutePath;
+        Hits.AddOrUpdate(path, 1, (_, n) => n + 1);
         Console.WriteLine($"[lyric-service] GET {ctx.Request.Url.PathAndQuery}");
         object reply;
         switch (path)

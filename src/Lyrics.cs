@@ -303,16 +303,19 @@ internal static class Lyrics
         _time = time;
         if (_s.Length == 0) return;
 
-        if (_t.Length == 0)
+        // _plainDur is non-empty only for plain text, so a built plain timeline is checked again.
+        if (_t.Length == 0 || _plainDur.Length > 0)
         {
             // Plain text: spread the lines across the track so it still reads as lyrics.
             if (duration <= 0.5f) return;
             // The plain timeline is rebuilt only when the duration moves by 0.5 s or more.
-            if (_plainDur.Length == _s.Length && Mathf.Abs(_plainDur[0] - duration) < 0.5f && _plainDur[0] > 0f) return;
-            // For example, 20 lines over 200 s start every 10 s.
-            float dt = duration / Mathf.Max(1, _s.Length);
-            _t = new float[_s.Length];
-            for (int i = 0; i < _s.Length; i++) { _t[i] = i * dt; _plainDur[i] = duration; }
+            if (!(_plainDur.Length == _s.Length && Mathf.Abs(_plainDur[0] - duration) < 0.5f && _plainDur[0] > 0f))
+            {
+                // For example, 20 lines over 200 s start every 10 s.
+                float dt = duration / Mathf.Max(1, _s.Length);
+                _t = new float[_s.Length];
+                for (int i = 0; i < _s.Length; i++) { _t[i] = i * dt; _plainDur[i] = duration; }
+            }
         }
 
         // Binary search the line playing at this time (the hot path runs every frame).

@@ -176,3 +176,34 @@ public class LocalJobTests
         Assert.Contains(". Late Comer", Game.Screen);
     }
 }
+
+public class LanguageAndQuitTests
+{
+    [Fact]
+    public void LanguageButtonSwitchesPanelStringsAndIsSaved()
+    {
+        Game.OpenPanel();
+        Game.Click("EN");
+        Assert.Contains("Dolby Atmos - 7.1.4 Theater", Game.Screen);
+        Assert.Contains("Status: ", Game.Screen);
+        Assert.DoesNotContain("状态：", Game.Screen);
+        Game.Click("Close panel");
+        Assert.Contains("English = true", File.ReadAllText(Path.Combine(BepInEx.Paths.ConfigPath, Plugin.Guid + ".cfg")));
+        Game.OpenPanel();
+        Game.Click("中文");
+        Assert.Contains("状态：", Game.Screen);
+        Game.ClosePanel();
+        Assert.Contains("English = false", File.ReadAllText(Path.Combine(BepInEx.Paths.ConfigPath, Plugin.Guid + ".cfg")));
+    }
+
+    [Fact]
+    public void QuitDeletesThisRunsReceiveCacheAndTheSyncLogHasTheStartLine()
+    {
+        string dir = RadioSync.SessionDir;
+        File.WriteAllText(Path.Combine(dir, "00000000_x.wav"), "x");
+        Frames.Quit();
+        Assert.False(Directory.Exists(dir));
+        Assert.Contains("[缓存] 本次游戏的临时缓存已清空", Game.Log);
+        Assert.Contains("======== 启动 BigWalkRadioMusic", File.ReadAllText(Path.Combine(BepInEx.Paths.BepInExRootPath, "BigWalkRadioMusic-sync.log")));
+    }
+}

@@ -58,6 +58,7 @@ namespace BigWalkRadioMusic
         static bool _firstStyleLogged;
         static bool _styleAppliedLogged;
         static float _localSeekAt = -99f;
+        static bool _autoNextDone;
 
         internal static string Status = I18n.T("待机", "Idle");
         internal static bool IsEnabled = true; // F11 总开关（关了就不发不收）
@@ -526,6 +527,13 @@ namespace BigWalkRadioMusic
                 TickReceiveWatch();
                 SmoothHostCam();
                 PlaceRing();
+                AtmosRig.UpdateBeat();
+                // 列表循环：一首放完只接一次下一首（下一首还在加载时旧的仍算「放完」）
+                if (AtmosRig.Finished && Plugin.ListLoop != null && Plugin.ListLoop.Value)
+                {
+                    if (!_autoNextDone) { _autoNextDone = true; AutoNext(); }
+                }
+                else _autoNextDone = false;
                 TickBroadcast();
                 TickAnchors();
                 LyricsFetcher.Tick();

@@ -18,6 +18,7 @@ static class Game
         _ = Service.Server;   // every web request of the plugin goes to the lyric-service stand-in
         Paths.SetGameRoot(Root);
         new Plugin().Load();
+        Plugin.ListLoop.Value = false;   // the list-loop test turns it on; elsewhere a finished track just ends
         Cam = new GameObject("Main Camera").AddComponent<Camera>();
     }
 
@@ -75,7 +76,7 @@ static class Game
     /// <summary>Text drawn in the last GUI pass.</summary>
     public static string Screen => string.Join("\n", Gui.LastPass.Select(i => i.Text));
 
-    /// <summary>A mono 16-bit PCM WAV: a tone, with an optional low thump every half second.</summary>
+    /// <summary>A mono 16-bit PCM WAV: a tone, with an optional decaying low thump every half second.</summary>
     public static void Wav(string path, float seconds, bool thumps = false, bool silent = false)
     {
         int rate = 22050, n = (int)(rate * seconds);
@@ -86,7 +87,7 @@ static class Game
         for (int i = 0; i < n; i++)
         {
             double t = (double)i / rate, v = silent ? 0 : 0.2 * Math.Sin(2 * Math.PI * 440 * t);
-            if (thumps && !silent && t % 0.5 < 0.12) v += 0.7 * Math.Sin(2 * Math.PI * 80 * t);
+            if (thumps && !silent) v += 0.7 * Math.Exp(-(t % 0.5) * 8) * Math.Sin(2 * Math.PI * 80 * t);
             w.Write((short)(v * 30000));
         }
     }

@@ -14,6 +14,8 @@ public class AutoNextBeatTests
         Plugin.ListLoop.Value = true;
         Game.Play("zz loop 1");
         Assert.True(Game.Until(() => RadioSync.NowPlaying == "zz loop 2", 6f));
+        Game.Run(1f);
+        Assert.True(RadioSync.NowPlaying == "zz loop 2" && AtmosRig.Playing);
         Assert.Single(Regex.Matches(Game.Log, "列表循环：放完「zz loop 1」"));
         Assert.Contains($"列表循环：放完「zz loop 1」，接着放 {n}/{n}「zz loop 2」", Game.Log);
         Assert.True(Game.Until(() => RadioSync.PlayIndex == 0 && AtmosRig.Playing, 6f));

@@ -33,7 +33,13 @@ namespace UnityEngine
     public sealed class AudioSource : Behaviour
     {
         private float _time;
-        public AudioClip clip { get; set; }
+        private AudioClip _clip;
+        /// <summary>A new clip starts at time 0, as in Unity.</summary>
+        public AudioClip clip
+        {
+            get => _clip;
+            set { if (!ReferenceEquals(value, _clip)) _time = 0f; _clip = value; }
+        }
         public bool playOnAwake { get; set; } = true;
         public bool loop { get; set; }
         public float volume { get; set; } = 1f;

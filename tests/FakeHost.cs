@@ -41,7 +41,7 @@ sealed class FakeHost : IDisposable
     }
 
     /// <summary>FileStart, optional lyric text and every chunk of a file, as the host sends a song.</summary>
-    public int SendSong(string path, string lrc = null)
+    public int SendSong(string path, string lrc = null, int skip = -1)
     {
         byte[] data = File.ReadAllBytes(path);
         string name = Path.GetFileName(path);
@@ -51,10 +51,42 @@ sealed class FakeHost : IDisposable
         if (lrc != null) { byte[] t = Encoding.UTF8.GetBytes(lrc); Send(6, hash, (byte)(t.Length >> 8), (byte)t.Length, t); }
         for (int i = 0; i * 1024 < data.Length; i++)
         {
+            if (i == skip) continue;
             int len = Math.Min(1024, data.Length - i * 1024);
             Send(2, hash, i, (byte)(len >> 8), (byte)len, data.AsSpan(i * 1024, len).ToArray());
         }
         return hash;
+    }
+
+    public void SendChunk(string path, int i)
+    {
+        byte[] data = File.ReadAllBytes(path);
+        int len = Math.Min(1024, data.Length - i * 1024);
+        Send(2, BigWalkRadioMusic.RadioLibrary.HashOf(Path.GetFileName(path), data.Length), i, (byte)(len >> 8), (byte)len, data.AsSpan(i * 1024, len).ToArray());
+    }
+
+    /// <summary>The acks the client sent: hash, received count, contiguous prefix, missing indices.</summary>
+    public List<(int hash, int count, int prefix, int[] missing)> Acks
+    {
+        get
+        {
+            byte[] b; lock (Received) b = Received.ToArray();
+            var r = new List<(int, int, int, int[])>();
+            for (int p = 0; p + 4 <= b.Length;)
+            {
+                int len = BitConverter.ToInt32(b, p);
+                if (p + 4 + len > b.Length) break;
+                int m = p + 5;
+                if (b[m + 2] == 14)
+                {
+                    int n = b[m + 15];
+                    var miss = Enumerable.Range(0, n).Select(i => b[m + 16 + 2 * i] << 8 | b[m + 17 + 2 * i]).ToArray();
+                    r.Add((BitConverter.ToInt32(b, m + 3), BitConverter.ToInt32(b, m + 7), BitConverter.ToInt32(b, m + 11), miss));
+                }
+                p += 4 + len;
+            }
+            return r;
+        }
     }
 
     public void Dispose() { try { _c.Close(); _l.Stop(); } catch { } }

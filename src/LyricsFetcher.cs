@@ -211,7 +211,7 @@ namespace BigWalkRadioMusic
                     Plugin.Info(_status);
                     return;
                 }
-                Fail(throttled ? "接口限流" : "网络错误 " + err, done2 != Stage.Search);
+                Fail(throttled ? "接口限流" : "网络错误 " + err, true);
                 return;
             }
 

@@ -19,6 +19,7 @@ static class Game
         Paths.SetGameRoot(Root);
         new Plugin().Load();
         Plugin.ListLoop.Value = false;   // the list-loop test turns it on; elsewhere a finished track just ends
+        Plugin.AutoFetchLyric.Value = false;   // the lyric-search tests turn it on
         Cam = new GameObject("Main Camera").AddComponent<Camera>();
     }
 

@@ -16,6 +16,9 @@ static class Game
     static Game()
     {
         _ = Service.Server;   // every web request of the plugin goes to the lyric-service stand-in
+        // BridgeHost extracts under LocalApplicationData: keep it in this run's folder (it must exist)
+        Directory.CreateDirectory(Path.Combine(Root, "xdg"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "xdg"));
         Paths.SetGameRoot(Root);
         new Plugin().Load();
         Plugin.ListLoop.Value = false;   // the list-loop test turns it on; elsewhere a finished track just ends

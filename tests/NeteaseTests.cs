@@ -37,23 +37,39 @@ public class NeteaseTests
         Directory.CreateDirectory(dir);
         for (int i = 0; i < lrcs.Length; i++) File.WriteAllText(Path.Combine(dir, i + ".lrc"), lrcs[i]);
         Environment.SetEnvironmentVariable("NETEASE_STANDIN_CATALOG", dir);
-        int p = HostProc.FreePort();
-        Plugin.NeteasePort.Value = p;
-        var psi = new ProcessStartInfo(PlayerExe, port ? "--remote-debugging-port=" + p : "") { UseShellExecute = false };
-        Process.Start(psi);
-        if (port) Assert.True(Game.Until(() => { try { using var c = new System.Net.Sockets.TcpClient("127.0.0.1", p); return true; } catch { return false; } }, 10f));
-        else Game.Run(0.5f);
-        InstallBridge();
-        return p;
+        // 端口在选好到播放器绑定之间可能被占：用 GET /now 认准是它在答，不是就换个端口再起
+        for (int attempt = 0; ; attempt++)
+        {
+            int p = HostProc.FreePort();
+            Plugin.NeteasePort.Value = p;
+            var psi = new ProcessStartInfo(PlayerExe, port ? "--remote-debugging-port=" + p : "") { UseShellExecute = false, RedirectStandardOutput = true };
+            var player = Process.Start(psi);
+            bool up = port
+                ? Game.Until(() => player.HasExited || Now(p).Contains("\"id\""), 10f) && !player.HasExited
+                : !Game.Until(() => player.HasExited, 0.5f);
+            if (!up && attempt < 3) continue;
+            Assert.True(up, "player did not start");
+            InstallBridge();
+            return p;
+        }
+    }
+
+    static string Now(int port)
+    {
+        try { using var http = new System.Net.Http.HttpClient(); return http.GetStringAsync($"http://127.0.0.1:{port}/now").Result; }
+        catch { return ""; }
     }
 
     const string Moon = "[id:501]\n[ti:Moon Walk]\n[ar:Nia]\n[length:00:04]\n[00:00.00]月一\n[00:01.50]月二\n[00:03.00]月三\n";
     const string Sun = "[id:502]\n[ti:Sun Rise]\n[ar:Oz]\n[length:00:30]\nno timed lines\n";
 
+    static void Connects() => Assert.True(Game.Until(() => NeteaseLink.Connected, 10f), "not connected: " + NeteaseLink.Status);
+
     static void ToSource(int i)
     {
         Game.OpenPanel();
-        Game.Click(i == 1 ? "○ 网易云播放器" : "○ 本地");
+        if (Plugin.LyricSource.Value != i) Game.Click(i == 1 ? "○ 网易云播放器" : "○ 本地");
+        Assert.True(Plugin.LyricSource.Value == i, Game.Screen);
     }
 
     static void Leave()
@@ -74,7 +90,7 @@ public class NeteaseTests
         ToSource(1);
         Assert.False(RadioSync.SurroundOn);
         Assert.False(AtmosRig.Playing);
-        Assert.True(Game.Until(() => NeteaseLink.Connected, 10f));
+        Connects();
         Game.Run(0.3f);
         Assert.Contains("网易云状态：已连接 · Nia - Moon Walk", Game.Screen);
         Assert.Equal("Nia - Moon Walk", RadioSync.NowPlayingText);
@@ -106,14 +122,14 @@ public class NeteaseTests
         Assert.Contains("网易云状态：没连上网易云：", Game.Screen);
         Assert.Contains("提示：网易云要用带调试端口的方式启动才连得上", Game.Screen);
         Game.Click("重启网易云（开歌词连接）");
-        Assert.True(Game.Until(() => NeteaseLink.Connected, 10f));
+        Connects();
         Assert.Contains("[网易云] 已带调试端口", Game.Log);
 
         // 自动重启：端口没开时 Start 自己把播放器带端口重启
         Player(false, Moon);
         Plugin.NeteaseAutoLaunch.Value = true;
         Game.Click("重连");
-        Assert.True(Game.Until(() => NeteaseLink.Connected, 10f));
+        Connects();
 
         KillPlayers();
         Game.Click("重启网易云（开歌词连接）");
@@ -126,10 +142,10 @@ public class NeteaseTests
     {
         Player(true, Moon);
         ToSource(1);
-        Assert.True(Game.Until(() => NeteaseLink.Connected, 10f));
+        Connects();
         int started = System.Text.RegularExpressions.Regex.Matches(Game.Log, "桥接已启动").Count;
         Game.Click("重连");
-        Assert.True(Game.Until(() => NeteaseLink.Connected, 10f));
+        Connects();
         Assert.Equal(started + 1, System.Text.RegularExpressions.Regex.Matches(Game.Log, "桥接已启动").Count);
         Plugin.NeteaseEnabled.Value = false;
         Game.Click("重连");

@@ -27,7 +27,8 @@ public sealed class Server : IDisposable
         while (_http.IsListening)
         {
             HttpListenerContext ctx;
-            try { ctx = await _http.GetContextAsync(); } catch { return; }
+            try { ctx = await _http.GetContextAsync(); }
+            catch { if (_http.IsListening) continue; return; }   // a peer that left before asking
             try { Answer(ctx); } catch { ctx.Response.StatusCode = 500; }
             try { ctx.Response.Close(); } catch { }
         }

@@ -33,17 +33,24 @@ static class Program
         http.Start();
         while (true)
         {
-            var ctx = http.GetContext();
-            var (s, pos) = Now();
-            object body = ctx.Request.Url.AbsolutePath == "/now"
-                ? new { id = s.Id, title = s.Title, artist = s.Artist, pos = Math.Round(pos, 3), dur = (double)Len(s), playing = true, lrc = s.Timed ? s.Text : "" }
-                : new { error = "unknown path" };
-            byte[] b = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(body, new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
-            ctx.Response.StatusCode = ctx.Request.Url.AbsolutePath == "/now" ? 200 : 404;
-            ctx.Response.ContentType = "application/json; charset=utf-8";
-            ctx.Response.OutputStream.Write(b, 0, b.Length);
-            ctx.Response.Close();
+            HttpListenerContext ctx;
+            try { ctx = http.GetContext(); }
+            catch when (http.IsListening) { continue; }   // a peer that only probed the port and left
+            try { Answer(ctx, Now()); } catch { }
         }
+    }
+
+    static void Answer(HttpListenerContext ctx, (Song song, double pos) now)
+    {
+        var (s, pos) = now;
+        object body = ctx.Request.Url.AbsolutePath == "/now"
+            ? new { id = s.Id, title = s.Title, artist = s.Artist, pos = Math.Round(pos, 3), dur = (double)Len(s), playing = true, lrc = s.Timed ? s.Text : "" }
+            : new { error = "unknown path" };
+        byte[] b = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(body, new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
+        ctx.Response.StatusCode = ctx.Request.Url.AbsolutePath == "/now" ? 200 : 404;
+        ctx.Response.ContentType = "application/json; charset=utf-8";
+        ctx.Response.OutputStream.Write(b, 0, b.Length);
+        ctx.Response.Close();
     }
 
     static int Len(Song s) => s.Seconds > 0 ? s.Seconds : 30;

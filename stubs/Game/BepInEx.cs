@@ -43,7 +43,6 @@ namespace BepInEx.Logging
         public ManualLogSource(string name) { SourceName = name; }
         public void LogInfo(object msg) => Write("Info   ", msg);
         public void LogWarning(object msg) => Write("Warning", msg);
-        public void LogError(object msg) => Write("Error  ", msg);
 
         /// <summary>Stdout and BepInEx/LogOutput.log, as BepInEx's console and disk listeners.</summary>
         private void Write(string level, object msg)

@@ -168,14 +168,6 @@ namespace Mirror
                 catch { }
             }) { IsBackground = true }.Start();
         }
-
-        public static void Shutdown()
-        {
-            try { _listener?.Stop(); } catch { }
-            foreach (var c in connections.Values) c.Disconnect();
-            connections.Clear();
-            active = false;
-        }
     }
 
     public static class NetworkClient

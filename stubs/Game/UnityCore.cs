@@ -56,8 +56,6 @@ namespace UnityEngine
             return c;
         }
 
-        public T GetComponent<T>() where T : Component => components.OfType<T>().FirstOrDefault();
-
         internal void DestroyAll()
         {
             destroyed = true;
@@ -136,8 +134,6 @@ namespace UnityEngine
     {
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float time => unscaledTime;
-        public static float deltaTime => unscaledDeltaTime;
     }
 
     public enum KeyCode
@@ -186,7 +182,6 @@ namespace UnityEngine
             this.width = width; this.height = height; _px = new Color[width * height];
         }
         public void SetPixel(int x, int y, Color c) => _px[y * width + x] = c;
-        public Color GetPixel(int x, int y) => _px[y * width + x];
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 }

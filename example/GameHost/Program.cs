@@ -54,7 +54,10 @@ static class Program
         {
             if (Time.unscaledTime >= waitUntil && lines.TryTake(out string cmd))
             {
-                if (!Run(cmd.Trim(), cam, ref waitUntil)) break;
+                bool go = true;
+                try { go = Run(cmd.Trim(), cam, ref waitUntil); }
+                catch (Exception e) { Console.WriteLine("  bad command: " + e.Message); }
+                if (!go) break;
             }
             else if (lines.IsCompleted && Time.unscaledTime >= waitUntil) break;
             Frames.Step();

@@ -29,7 +29,6 @@ public class MultiplayerTests
 
     static float HostTime(HostProc host)
     {
-        int n = host.Count("> sources");
         host.Cmd("sources");
         host.Cmd("wait 0.01");
         Assert.True(Game.Until(() => host.Count("> wait 0.01") > 0 && host.Out.LastIndexOf("BigWalkAtmos_Center") > host.Out.LastIndexOf("> sources"), 5f));

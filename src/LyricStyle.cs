@@ -37,32 +37,52 @@ internal static class LyricStyle
     /// <summary>正在用房主的样式。</summary>
     internal static bool Active => _active && _host != null;
 
-    internal static bool Show => Active ? _host.Show : Plugin.ShowLyric == null || Plugin.ShowLyric.Value;
-    internal static bool World => Active ? _host.World : Plugin.LyricWorld == null || Plugin.LyricWorld.Value;
-    internal static bool TwoSides => Active ? _host.TwoSides : Plugin.LyricTwoSides != null && Plugin.LyricTwoSides.Value;
-    internal static bool Trail => Active ? _host.Trail : Plugin.LyricTrail != null && Plugin.LyricTrail.Value;
-    internal static bool FollowView => Active ? _host.FollowView : Plugin.LyricFollowView != null && Plugin.LyricFollowView.Value;
-    // 同时保留句数：取整，1 ~ 20
-    internal static int TrailCount => Active ? _host.TrailCount
-        : Mathf.Clamp(Mathf.RoundToInt(Plugin.LyricTrailCount != null ? Plugin.LyricTrailCount.Value : 6f), 1, 20);
-    internal static float Y => Active ? _host.Y : Plugin.LyricY != null ? Plugin.LyricY.Value : 0.80f;
-    internal static float Size => Active ? _host.Size : Plugin.LyricSize != null ? Plugin.LyricSize.Value : 26f;
-    internal static float Height => Active ? _host.Height : Plugin.LyricHeight != null ? Plugin.LyricHeight.Value : 2.0f;
-    internal static float Forward => Active ? _host.Forward : Plugin.LyricForward != null ? Plugin.LyricForward.Value : 3.0f;
-    internal static float Spread => Active ? _host.Spread : Plugin.LyricSpread != null ? Plugin.LyricSpread.Value : 3.2f;
-    internal static float Tilt => Active ? _host.Tilt : Plugin.LyricTilt != null ? Plugin.LyricTilt.Value : 1.0f;
-    internal static float OffsetX => Active ? _host.OffsetX : Plugin.LyricOffsetX != null ? Plugin.LyricOffsetX.Value : 0f;
+    internal static bool Show => Active ? _host.Show : Mine.Show;
+    internal static bool World => Active ? _host.World : Mine.World;
+    internal static bool TwoSides => Active ? _host.TwoSides : Mine.TwoSides;
+    internal static bool Trail => Active ? _host.Trail : Mine.Trail;
+    internal static bool FollowView => Active ? _host.FollowView : Mine.FollowView;
+    internal static int TrailCount => Active ? _host.TrailCount : Mine.TrailCount;
+    internal static float Y => Active ? _host.Y : Mine.Y;
+    internal static float Size => Active ? _host.Size : Mine.Size;
+    internal static float Height => Active ? _host.Height : Mine.Height;
+    internal static float Forward => Active ? _host.Forward : Mine.Forward;
+    internal static float Spread => Active ? _host.Spread : Mine.Spread;
+    internal static float Tilt => Active ? _host.Tilt : Mine.Tilt;
+    internal static float OffsetX => Active ? _host.OffsetX : Mine.OffsetX;
+    internal static Color MainCol => Active ? _host.Main : Mine.Main;
+    internal static Color SungCol => Active ? _host.Sung : Mine.Sung;
+    internal static bool GradOn => Active ? _host.Grad : Mine.Grad;
+    internal static Color GradToCol => Active ? _host.GradTo : Mine.GradTo;
 
-    internal static Color MainCol => Active ? _host.Main : Own(Plugin.LyricColor, Plugin.LyricColorR, Plugin.LyricColorG, Plugin.LyricColorB, 0);
-    internal static Color SungCol => Active ? _host.Sung : Own(Plugin.LyricSungColor, Plugin.LyricSungR, Plugin.LyricSungG, Plugin.LyricSungB, 1);
-    internal static bool GradOn => Active ? _host.Grad : Plugin.LyricGrad != null && Plugin.LyricGrad.Value;
-    internal static Color GradToCol => Active ? _host.GradTo : Own(Plugin.LyricGradColor, Plugin.LyricGradR, Plugin.LyricGradG, Plugin.LyricGradB, 3);
-
-    private static Color Own(BepInEx.Configuration.ConfigEntry<int> idx, BepInEx.Configuration.ConfigEntry<float> r,
-                             BepInEx.Configuration.ConfigEntry<float> g, BepInEx.Configuration.ConfigEntry<float> b, int def)
+    /// <summary>本机自己的配置（配置项还没绑定时取各自的默认值）。</summary>
+    private static class Mine
     {
-        return LyricColors.Resolve(idx != null ? idx.Value : def,
-            r != null ? r.Value : 1f, g != null ? g.Value : 1f, b != null ? b.Value : 1f);
+        internal static bool Show => Plugin.ShowLyric == null || Plugin.ShowLyric.Value;
+        internal static bool World => Plugin.LyricWorld == null || Plugin.LyricWorld.Value;
+        internal static bool TwoSides => Plugin.LyricTwoSides != null && Plugin.LyricTwoSides.Value;
+        internal static bool Trail => Plugin.LyricTrail != null && Plugin.LyricTrail.Value;
+        internal static bool FollowView => Plugin.LyricFollowView != null && Plugin.LyricFollowView.Value;
+        // 同时保留句数：取整，1 ~ 20
+        internal static int TrailCount => Mathf.Clamp(Mathf.RoundToInt(Plugin.LyricTrailCount != null ? Plugin.LyricTrailCount.Value : 6f), 1, 20);
+        internal static float Y => Plugin.LyricY != null ? Plugin.LyricY.Value : 0.80f;
+        internal static float Size => Plugin.LyricSize != null ? Plugin.LyricSize.Value : 26f;
+        internal static float Height => Plugin.LyricHeight != null ? Plugin.LyricHeight.Value : 2.0f;
+        internal static float Forward => Plugin.LyricForward != null ? Plugin.LyricForward.Value : 3.0f;
+        internal static float Spread => Plugin.LyricSpread != null ? Plugin.LyricSpread.Value : 3.2f;
+        internal static float Tilt => Plugin.LyricTilt != null ? Plugin.LyricTilt.Value : 1.0f;
+        internal static float OffsetX => Plugin.LyricOffsetX != null ? Plugin.LyricOffsetX.Value : 0f;
+        internal static bool Grad => Plugin.LyricGrad != null && Plugin.LyricGrad.Value;
+        internal static Color Main => Col(Plugin.LyricColor, Plugin.LyricColorR, Plugin.LyricColorG, Plugin.LyricColorB, 0);
+        internal static Color Sung => Col(Plugin.LyricSungColor, Plugin.LyricSungR, Plugin.LyricSungG, Plugin.LyricSungB, 1);
+        internal static Color GradTo => Col(Plugin.LyricGradColor, Plugin.LyricGradR, Plugin.LyricGradG, Plugin.LyricGradB, 3);
+
+        private static Color Col(BepInEx.Configuration.ConfigEntry<int> idx, BepInEx.Configuration.ConfigEntry<float> r,
+                                 BepInEx.Configuration.ConfigEntry<float> g, BepInEx.Configuration.ConfigEntry<float> b, int def)
+        {
+            return LyricColors.Resolve(idx != null ? idx.Value : def,
+                r != null ? r.Value : 1f, g != null ? g.Value : 1f, b != null ? b.Value : 1f);
+        }
     }
 
     /// <summary>房主端：把本机自己的设置打成样式包。</summary>
@@ -70,23 +90,11 @@ internal static class LyricStyle
     {
         return new Snapshot
         {
-            Show = Plugin.ShowLyric == null || Plugin.ShowLyric.Value,
-            World = Plugin.LyricWorld == null || Plugin.LyricWorld.Value,
-            TwoSides = Plugin.LyricTwoSides != null && Plugin.LyricTwoSides.Value,
-            Trail = Plugin.LyricTrail != null && Plugin.LyricTrail.Value,
-            FollowView = Plugin.LyricFollowView != null && Plugin.LyricFollowView.Value,
-            Grad = Plugin.LyricGrad != null && Plugin.LyricGrad.Value,
-            TrailCount = Mathf.Clamp(Mathf.RoundToInt(Plugin.LyricTrailCount != null ? Plugin.LyricTrailCount.Value : 6f), 1, 20),
-            Y = Plugin.LyricY != null ? Plugin.LyricY.Value : 0.80f,
-            Size = Plugin.LyricSize != null ? Plugin.LyricSize.Value : 26f,
-            Height = Plugin.LyricHeight != null ? Plugin.LyricHeight.Value : 2.0f,
-            Forward = Plugin.LyricForward != null ? Plugin.LyricForward.Value : 3.0f,
-            Spread = Plugin.LyricSpread != null ? Plugin.LyricSpread.Value : 3.2f,
-            Tilt = Plugin.LyricTilt != null ? Plugin.LyricTilt.Value : 1.0f,
-            OffsetX = Plugin.LyricOffsetX != null ? Plugin.LyricOffsetX.Value : 0f,
-            Main = Own(Plugin.LyricColor, Plugin.LyricColorR, Plugin.LyricColorG, Plugin.LyricColorB, 0),
-            Sung = Own(Plugin.LyricSungColor, Plugin.LyricSungR, Plugin.LyricSungG, Plugin.LyricSungB, 1),
-            GradTo = Own(Plugin.LyricGradColor, Plugin.LyricGradR, Plugin.LyricGradG, Plugin.LyricGradB, 3),
+            Show = Mine.Show, World = Mine.World, TwoSides = Mine.TwoSides, Trail = Mine.Trail,
+            FollowView = Mine.FollowView, Grad = Mine.Grad, TrailCount = Mine.TrailCount,
+            Y = Mine.Y, Size = Mine.Size, Height = Mine.Height, Forward = Mine.Forward,
+            Spread = Mine.Spread, Tilt = Mine.Tilt, OffsetX = Mine.OffsetX,
+            Main = Mine.Main, Sung = Mine.Sung, GradTo = Mine.GradTo,
         };
     }
 

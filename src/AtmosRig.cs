@@ -115,11 +115,11 @@ internal static class AtmosRig
         get
         {
             if (_clip == null) return false;
-            if (Playing) return false;
+            if (Playing || _paused) return false;
             float d = _clip.length;
             if (d < 1f) return false;
-            // Counts as finished only once stopped within 1.2 s of the end. Clips shorter than 1 s
-            // never finish.
+            // Counts as finished only once stopped (not paused) within 1.2 s of the end. Clips
+            // shorter than 1 s never finish.
             return Position >= d - 1.2f;
         }
     }
@@ -502,12 +502,13 @@ internal static class AtmosRig
             if (a == null) continue;
             try
             {
-                // Objects created after SetClip take the current clip here and start from
-                // _clipStart.
+                // Objects created after SetClip take the current clip here and start at the
+                // speakers' current time (_clipStart right at the start), in step with them.
                 if (a.clip == null && _clip != null)
                 {
+                    float at = Mathf.Max(_clipStart, Position);
                     a.clip = _clip;
-                    if (_clipStart > 0.05f) a.time = _clipStart;
+                    if (at > 0.05f) a.time = at;
                     a.Play();
                 }
                 // A full turn takes 11.25 s, with the two objects 180° apart.

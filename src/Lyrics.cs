@@ -165,7 +165,8 @@ internal static class Lyrics
     {
         try
         {
-            if (lines == null || lines.Count == 0) return;
+            // No lines (yet, or at all): the previous song's lines must not stay on screen.
+            if (lines == null || lines.Count == 0) { if (HasData) Clear(); return; }
             // Clear() resets _extKey, so the key is set again right after it.
             if (key == _extKey) return; // unchanged — keep _idx so rendering does not restart
             Clear();

@@ -688,9 +688,9 @@ namespace BigWalkRadioMusic
                 GUILayout.BeginHorizontal();
                 if (Btn(I18n.T("立即补全缺失歌词", "Fill missing lyrics now"), GUILayout.Width(170f)))
                 {
+                    LyricsFetcher.ResetSession();   // 每次手动点都先重置，否则上一轮「试过」记录会让新的队空着
                     int q = LyricsFetcher.FillAll();
                     Plugin.Info(q > 0 ? I18n.T("已排入 ", "Queued ") + q + I18n.T(" 首待搜歌词，慢慢跑，日志里会逐首报结果", " tracks for search, results in log") : I18n.T("所有歌都已经有 .lrc 了", "All tracks already have .lrc"));
-                    if (q > 0) LyricsFetcher.ResetSession();   // 每次手动点都重置，否则上一轮「试过」记录会让新的队空着
                 }
                 if (Btn(I18n.T("重试失败项", "Retry failed"), GUILayout.Width(110f)))
                 {

@@ -13,6 +13,12 @@ public class AutoNextBeatTests
         int n = RadioLibrary.Files.Count;
         Plugin.ListLoop.Value = true;
         Game.Play("zz loop 1");
+        // 最后 1.2 秒内按 F10 暂停：停着不接下一首；再按 F10 放完才接
+        Assert.True(Game.Until(() => AtmosRig.Position > 1.1f, 3f));
+        Game.Key(KeyCode.F10);
+        Game.Run(1.5f);
+        Assert.True(RadioSync.NowPlaying == "zz loop 1" && AtmosRig.PausedNow && !AtmosRig.Playing);
+        Game.Key(KeyCode.F10);
         Assert.True(Game.Until(() => RadioSync.NowPlaying == "zz loop 2", 6f));
         Game.Run(1f);
         Assert.True(RadioSync.NowPlaying == "zz loop 2" && AtmosRig.Playing);

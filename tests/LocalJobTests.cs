@@ -130,6 +130,7 @@ public class LocalJobTests
         var obj = Game.Src("Object0");
         var p0 = obj.transform.position;
         Assert.True(obj.isPlaying && obj.volume > 0f);
+        Assert.True(obj.time > 0.5f && Math.Abs(obj.time - Game.Src("Center").time) < 0.05f, obj.time + " vs " + Game.Src("Center").time);
         Game.Run(0.5f);
         Assert.True(Dist(p0, obj.transform.position) > 0.5f);
         Game.Click("动态飞行对象");

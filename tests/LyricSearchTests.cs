@@ -106,6 +106,11 @@ public class LyricSearchTests
         Assert.Contains("已写入歌词：Ann - Alpha Fill.lrc", host.Out);
         Assert.True(File.Exists(Path.Combine(host.MusicDir, "Ann - Alpha Fill.lrc")));
         Assert.False(File.Exists(Path.Combine(host.MusicDir, "Nobody - Unknown Tune.lrc")));
+        // 再点一次（启动时的自动补词已过）：上一轮没找到的那首在曲库里补上后就搜得到
+        Assert.True(host.WaitOut("启动自动补词", 15f));
+        Service.Song("f-nobody.lrc", Entry("9103", "Unknown Tune", "Nobody", "00:30"));
+        host.Cmd("click 立即补全缺失歌词");
+        Assert.True(host.WaitOut("已写入歌词：Nobody - Unknown Tune.lrc", 20f), host.Out);
     }
 
     [Fact]

@@ -61,6 +61,7 @@ public class NeteaseTests
     }
 
     const string Moon = "[id:501]\n[ti:Moon Walk]\n[ar:Nia]\n[length:00:04]\n[00:00.00]月一\n[00:01.50]月二\n[00:03.00]月三\n";
+    const string Dark = "[id:503]\n[ti:Dark Hall]\n[ar:Kai]\n[length:00:03]\nno timed lines\n";
     const string Sun = "[id:502]\n[ti:Sun Rise]\n[ar:Oz]\n[length:00:30]\nno timed lines\n";
 
     static void Connects() => Assert.True(Game.Until(() => NeteaseLink.Connected, 10f), "not connected: " + NeteaseLink.Status);
@@ -83,7 +84,7 @@ public class NeteaseTests
     [Fact]
     public void SwitchingToThePlayerPausesLocalPlaybackAndFollowsThePlayersSong()
     {
-        Player(true, Moon, Sun);
+        Player(true, Moon, Dark, Sun);
         Service.Song("n-sun.lrc", "[id:502]\n[ti:Sun Rise]\n[ar:Oz]\n[00:00.00]日一\n[00:05.00]日二\n");
         Game.Track("Before Player.wav", 20f);
         Game.Play("Before Player");
@@ -97,6 +98,13 @@ public class NeteaseTests
         float pos = NeteaseLink.Position;
         Assert.Equal(pos < 1.48f ? "月一" : pos < 2.98f ? "月二" : "月三", Lyrics.Cur);
         Assert.True(Game.Until(() => Lyrics.Cur == "月三", 5f));
+
+        // 下一首哪里都没有歌词：上一首的行不再显示，浮动歌词显示歌名
+        Assert.True(Game.Until(() => NeteaseLink.Title == "Dark Hall", 4f));
+        Game.Run(0.3f);
+        Assert.False(Lyrics.HasData);
+        Assert.DoesNotContain(UnityEngine.Gui.LastPass, i => i.Text.Contains("月"));
+        Assert.Contains(UnityEngine.Gui.LastPass, i => i.Kind == "label" && i.Text == "Kai - Dark Hall");
 
         // 下一首没有时间轴：歌词从网页接口取
         Assert.True(Game.Until(() => NeteaseLink.Title == "Sun Rise", 6f));

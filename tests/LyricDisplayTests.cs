@@ -117,9 +117,14 @@ public class LyricDisplayTests
         Game.Track("Lyr3.wav", 6f);
         Set(Plugin.LyricWorld, false);
         Set(Plugin.LyricGrad, false);
-        Plugin.LyricColor.Value = 3;
         Plugin.LyricSungColor.Value = 9;
         Start("Lyr3", 1.5f);
+        // 点「正文：」的第 4 枚色块（冰蓝），和宿主的 tap 一样按屏幕坐标
+        var swatch = Gui.LastPass.SkipWhile(i => i.Text != "正文：").Where(i => i.Kind == "button").ElementAt(3).Rect;
+        Gui.Tap(swatch.x + swatch.width / 2f, swatch.y + swatch.height / 2f);
+        Game.Frame();
+        Assert.Equal(3, Plugin.LyricColor.Value);
+        Assert.Contains("歌词颜色 = 3", File.ReadAllText(Path.Combine(BepInEx.Paths.ConfigPath, Plugin.Guid + ".cfg")));
         Game.Slide("滚动 R", 0f);
         Game.Slide("滚动 G", 0f);
         Game.Slide("滚动 B", 1f);

@@ -22,6 +22,18 @@ public class MultiplayerTests
         return host;
     }
 
+    [Fact]
+    public void JoiningARoomThatIsNotThereLeavesTheHostRunning()
+    {
+        string game = Path.Combine(Path.GetTempPath(), "bwrm-nojoin-" + Guid.NewGuid().ToString("N"));
+        string music = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "plugins", Plugin.Name)).FullName;
+        Game.Wav(Path.Combine(music, "Alone.wav"), 5f);
+        string run = Game.Host(game, "key F9\nwait 0.3\nclick 1. Alone\nwait 1\nsources\nquit\n", "--connect 127.0.0.1:" + HostProc.FreePort());
+        Assert.Contains("开始播放：Alone", run);
+        Assert.Matches("BigWalkAtmos_Center clip=Alone time=[^ ]+ playing=True", run);
+        Assert.Contains("> quit", run);
+    }
+
     static void HostClicks(HostProc host, string text) { host.Cmd("click " + text); host.Cmd("wait 0.1"); }
 
     static void Received(string song) =>

@@ -28,6 +28,15 @@ public class NeteaseTests
         foreach (var p in Process.GetProcessesByName("cloudmusic")) { try { p.Kill(); p.WaitForExit(3000); } catch { } }
     }
 
+    static Process _player;
+
+    /// <summary>Bridge replacements running for this port (their command lines, from /proc).</summary>
+    static bool BridgeRuns(int port) => Directory.GetDirectories("/proc").Any(d =>
+    {
+        try { return File.ReadAllText(d + "/cmdline").Replace('\0', ' ').Contains("PeakNeteaseBridge.exe --port " + port + " "); }
+        catch { return false; }
+    });
+
     /// <summary>A player catalog (first song plays first) and the player, with or without its debug port.</summary>
     static int Player(bool port, params string[] lrcs)
     {
@@ -42,8 +51,8 @@ public class NeteaseTests
         {
             int p = HostProc.FreePort();
             Plugin.NeteasePort.Value = p;
-            var psi = new ProcessStartInfo(PlayerExe, port ? "--remote-debugging-port=" + p : "") { UseShellExecute = false, RedirectStandardOutput = true };
-            var player = Process.Start(psi);
+            var psi = new ProcessStartInfo(PlayerExe, port ? "--remote-debugging-port=" + p : "") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true };
+            var player = _player = Process.Start(psi);
             bool up = port
                 ? Game.Until(() => player.HasExited || Now(p).Contains("\"id\""), 10f) && !player.HasExited
                 : !Game.Until(() => player.HasExited, 0.5f);
@@ -146,6 +155,24 @@ public class NeteaseTests
     }
 
     [Fact]
+    public void PausedPlayerHoldsTheLyricLineUntilPlay()
+    {
+        Player(true, Moon);
+        ToSource(1);
+        Connects();
+        Assert.True(Game.Until(() => Lyrics.Cur == "月二", 6f));
+        _player.StandardInput.WriteLine("pause");
+        Game.Run(1f);
+        float pos = NeteaseLink.Position;
+        Game.Run(2f);
+        Assert.Equal(pos, NeteaseLink.Position);
+        Assert.Equal("月二", Lyrics.Cur);
+        _player.StandardInput.WriteLine("play");
+        Assert.True(Game.Until(() => Lyrics.Cur == "月三", 3f));
+        Leave();
+    }
+
+    [Fact]
     public void ReconnectRestartsTheLinkAndTheSwitchOffStartsNoBridge()
     {
         Player(true, Moon);
@@ -177,6 +204,8 @@ public class NeteaseTests
         string run = Game.Host(cfgDir, "wait 5\nquit\n");
         Assert.Contains("[网易云] 桥接已启动，端口 " + port, run);
         Assert.True(run.Contains("[网易云] 正在播放：Nia - Moon Walk"), run);
+        // 宿主退出后桥接也结束（读它输出的一方没了）
+        Assert.True(Game.Until(() => !BridgeRuns(port), 5f), "bridge outlived the host");
         KillPlayers();
     }
 

@@ -2,8 +2,10 @@
 using System;
 using System.Collections.Concurrent;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
@@ -25,6 +27,11 @@ static class Program
             Console.Error.WriteLine("usage: GameHost --game DIR [--listen PORT | --connect HOST:PORT]");
             return 2;
         }
+        // The commands are the host's own: they are read from a copy of stdin, and fd 0 becomes /dev/null before the
+        // plugin loads, so a program the plugin starts (a restarted player) does not take them.
+        int fd = fcntl(0, 1030 /* F_DUPFD_CLOEXEC */, 0);
+        TextReader input = fd < 0 ? Console.In : new StreamReader(new FileStream(new Microsoft.Win32.SafeHandles.SafeFileHandle(fd, true), FileAccess.Read));
+        dup2((int)File.OpenHandle("/dev/null").DangerousGetHandle(), 0);
         Paths.SetGameRoot(game);
         if (listen != null) Mirror.NetworkServer.Listen(int.Parse(listen));
         if (connect != null)
@@ -45,7 +52,7 @@ static class Program
         new Thread(() =>
         {
             string l;
-            while ((l = Console.ReadLine()) != null) lines.Add(l);
+            while ((l = input.ReadLine()) != null) lines.Add(l);
             lines.CompleteAdding();
         }) { IsBackground = true }.Start();
 
@@ -67,6 +74,9 @@ static class Program
         return 0;
     }
 
+    [DllImport("libc")] static extern int fcntl(int fd, int cmd, int arg);
+    [DllImport("libc")] static extern int dup2(int oldfd, int newfd);
+
     static bool Run(string cmd, Camera cam, ref float waitUntil)
     {
         if (cmd.Length == 0 || cmd.StartsWith("#")) return true;
@@ -79,6 +89,10 @@ static class Program
             case "quit": return false;
             case "key": Frames.Press(Enum.Parse<KeyCode>(rest, true)); break;
             case "click": Gui.Click(rest); break;
+            case "tap":
+                var xy = rest.Split(' ').Select(x => float.Parse(x, inv)).ToArray();
+                Gui.Tap(xy[0], xy[1]);
+                break;
             case "slide":
                 int sp = rest.LastIndexOf(' ');
                 Gui.Slide(rest.Substring(0, sp), float.Parse(rest.Substring(sp + 1), inv));

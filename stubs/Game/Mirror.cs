@@ -180,7 +180,14 @@ namespace Mirror
         public static void Connect(string host, int port)
         {
             var tcp = new TcpClient();
-            tcp.Connect(host, port);
+            try { tcp.Connect(host, port); }
+            catch (SocketException e)
+            {
+                // As in the game: a failed connect leaves the client not connected.
+                tcp.Dispose();
+                Console.WriteLine($"[Mirror] connect to {host}:{port} failed: {e.Message}");
+                return;
+            }
             tcp.NoDelay = true;
             var c = new NetworkConnectionToServer { tcp = tcp, stream = tcp.GetStream(), isReady = true };
             connection = c;

@@ -1,4 +1,4 @@
-// Stand-in for Unity's IMGUI (GUI, GUILayout, GUIStyle, Event): records what each pass draws and replays host clicks and slider values.
+// Stand-in for Unity's IMGUI (GUI, GUILayout, GUIStyle, Event): records what each pass draws and replays host clicks, taps and slider values.
 using System;
 using System.Collections.Generic;
 
@@ -82,8 +82,11 @@ namespace UnityEngine
         internal static readonly List<string> clicks = new List<string>();
         internal static readonly List<KeyValuePair<string, float>> slides = new List<KeyValuePair<string, float>>();
         internal static string lastLabel = "";
+        private static Vector2? _tap;
 
         public static void Click(string text) { lock (clicks) clicks.Add(text); }
+        /// <summary>A mouse click at a screen point in the next pass: the first button/toggle whose rect holds it takes it.</summary>
+        public static void Tap(float x, float y) => _tap = new Vector2(x, y);
         public static void Slide(string label, float value) { lock (slides) slides.Add(new KeyValuePair<string, float>(label, value)); }
 
         public static string Hex(Color c) =>
@@ -96,18 +99,28 @@ namespace UnityEngine
             lastLabel = "";
             GUILayout.Reset();
         }
-        internal static void EndPass() => LastPass = drawing;
+        internal static void EndPass() { LastPass = drawing; _tap = null; }
 
-        internal static void Record(string kind, string text, Rect r, GUIStyle st, Color tint)
+        internal static Rect Record(string kind, string text, Rect r, GUIStyle st, Color tint)
         {
             if (kind == "label") lastLabel = text ?? "";
             var m = GUI.matrix;
             var p = m.MultiplyPoint(new Vector3(r.x, r.y, 0f));
+            var at = new Rect(p.x, p.y, r.width * m.m00, r.height);
             drawing.Add(new GuiItem
             {
-                Kind = kind, Text = text ?? "", Rect = new Rect(p.x, p.y, r.width * m.m00, r.height),
+                Kind = kind, Text = text ?? "", Rect = at,
                 FontSize = st != null && st.fontSize > 0 ? st.fontSize : 13, Color = tint,
             });
+            return at;
+        }
+
+        /// <summary>The pending tap, if this control's rect (as `screen` prints it) holds it.</summary>
+        internal static bool TakeTap(Rect r)
+        {
+            if (_tap is not Vector2 p || !r.Contains(p)) return false;
+            _tap = null;
+            return true;
         }
 
         /// <summary>A pending click whose text is in this control's text is taken by it.</summary>
@@ -154,8 +167,8 @@ namespace UnityEngine
         public static bool Button(Rect r, string text) => Button(r, text, skin.button);
         public static bool Button(Rect r, string text, GUIStyle st)
         {
-            Gui.Record("button", text, r, st, Tint);
-            return Gui.TakeClick(text);
+            var at = Gui.Record("button", text, r, st, Tint);
+            return Gui.TakeClick(text) || Gui.TakeTap(at);
         }
         public static void DrawTexture(Rect r, Texture t) { }
         public static void DrawTexture(Rect r, Texture t, ScaleMode mode, bool alphaBlend) { }
@@ -212,8 +225,8 @@ namespace UnityEngine
         public static bool Toggle(bool value, string text, params GUILayoutOption[] opts)
         {
             var r = Next(opts);
-            Gui.Record("toggle", (value ? "[x]" : "[ ]") + text, r, GUI.skin.toggle, GUI.contentColor * GUI.color);
-            return Gui.TakeClick(text) ? !value : value;
+            var at = Gui.Record("toggle", (value ? "[x]" : "[ ]") + text, r, GUI.skin.toggle, GUI.contentColor * GUI.color);
+            return Gui.TakeClick(text) || Gui.TakeTap(at) ? !value : value;
         }
 
         public static float HorizontalSlider(float value, float min, float max, params GUILayoutOption[] opts)

@@ -1,4 +1,4 @@
-// Stand-in lyric service: `LyricService --catalog DIR [--port N]`, runs until stdin closes or Ctrl+C.
+// Stand-in lyric service: `LyricService --catalog DIR [--port N]`, runs until Ctrl+C.
 namespace LyricService;
 
 static class Program

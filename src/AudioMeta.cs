@@ -1,6 +1,7 @@
 namespace BigWalkRadioMusic;
 
 using System;
+using System.Buffers.Binary;
 using System.IO;
 
 /// <summary>
@@ -172,10 +173,11 @@ internal static class AudioMeta
             {
                 bool xing = buf[xp] == 'X' && buf[xp + 1] == 'i' && buf[xp + 2] == 'n' && buf[xp + 3] == 'g';
                 bool info = buf[xp] == 'I' && buf[xp + 1] == 'n' && buf[xp + 2] == 'f' && buf[xp + 3] == 'o';
-                // Bit 0 of the flags word marks the frame-count field at xp + 8 as present.
-                if ((xing || info) && (BitConverter.ToInt32(buf, xp + 4) & 0x1) != 0)
+                // Bit 0 of the flags word marks the frame-count field at xp + 8 as present. Both
+                // fields are stored big-endian.
+                if ((xing || info) && (BinaryPrimitives.ReadInt32BigEndian(buf.AsSpan(xp + 4)) & 0x1) != 0)
                 {
-                    int frames = BitConverter.ToInt32(buf, xp + 8);
+                    int frames = BinaryPrimitives.ReadInt32BigEndian(buf.AsSpan(xp + 8));
                     int spf = ver == 3 ? 1152 : 576;   // MPEG1 Layer III 每帧 1152 样本，MPEG2/2.5 为 576
                     if (frames > 0)
                     {

@@ -36,7 +36,8 @@ internal static class Lyrics
     {
         get
         {
-            if (_idx < 0 || _idx >= _s.Length) return 0f;
+            // Plain text has no times until Tick spreads it, so the index is checked against _t.
+            if (_idx < 0 || _idx >= _t.Length) return 0f;
             float a = _t[_idx];
             // The last line is assumed to last 4 s. A last stamp at 180 s reaches 1 at 184 s.
             float b = (_idx + 1 < _t.Length) ? _t[_idx + 1] : a + 4f;

@@ -177,10 +177,11 @@ namespace BigWalkRadioMusic
             {
                 if (Time.unscaledTime > _deadline)
                 {
-                    // The stage name is taken here because Fail resets it to Idle.
+                    // The stage name is taken here because Fail resets it to Idle. A timeout gives
+                    // the song up, so it can be queued again.
                     string stage = _stage.ToString();
                     Dispose();
-                    Fail("超时（" + stage + "）", false);
+                    Fail("超时（" + stage + "）", true);
                 }
                 return;
             }

@@ -155,6 +155,11 @@ public class LyricDisplayTests
         Start("Spread", 1.5f);
         Assert.Equal("two", Lyrics.Cur);
         Assert.NotNull(Line("two"));
+        // 刚载入、还没按时长均分的纯文本：对齐到某一句时进度为 0
+        Lyrics.Clear();
+        Lyrics.Load(Path.Combine(Game.MusicDir, "Spread.wav"));
+        Lyrics.SyncToIndex(1);
+        Assert.Equal(0f, Lyrics.Progress);
 
         Game.Lrc("Loose.lrc", "[00:00.00]松散\n");
         Game.Track("01. Loose.wav", 3f);

@@ -55,7 +55,7 @@ public class LyricSearchTests
     }
 
     [Fact]
-    public void ServiceDownFailsWithNetworkErrorAndThrottleIsRetriedAfterTheWait()
+    public void ServiceDownOrSilentGivesUpAndThrottleIsRetriedAfterTheWait()
     {
         Service.Song("s-down.lrc", Entry("9003", "Down Time", "Pat", "00:05"));
         Game.Track("Pat - Down Time.wav", 5f);
@@ -81,6 +81,23 @@ public class LyricSearchTests
         Assert.True(Game.Until(() => File.Exists(LrcOf("Pat - Down Time")), 8f));
         Assert.Equal(1, asked);
         Done();
+
+        // 不应答：到 12 秒截止算超时，放弃这首，再点一次会重新搜
+        using var mute = new HttpListener();
+        int mutePort = HostProc.FreePort();
+        mute.Prefixes.Add($"http://127.0.0.1:{mutePort}/");
+        mute.Start();
+        var heard = new List<string>();
+        Task.Run(() => { while (mute.IsListening) { try { var c = mute.GetContext(); lock (heard) heard.Add(c.Request.RawUrl); } catch { } } });
+        using var host = new HostProc("", h => Game.Wav(Path.Combine(h.MusicDir, "Pat - Silent Wait.wav"), 30f),
+            new Dictionary<string, string> { ["STANDIN_WEB_BASE"] = "http://127.0.0.1:" + mutePort });
+        host.Cmd("key F9");
+        host.Cmd("click 1. Pat");
+        Assert.True(host.WaitOut("自动搜歌词失败：Pat - Silent Wait.wav → 超时（Search）", 16f), host.Out);
+        host.Cmd("click ■ 停止播放");
+        host.Cmd("wait 0.2");
+        host.Cmd("click 1. Pat");
+        Assert.True(Game.Until(() => { lock (heard) return heard.Count(u => u.Contains("Silent")) == 2; }, 5f));
     }
 
     static void Done() { Plugin.AutoFetchLyric.Value = false; Plugin.LyricLoose.Value = true; }
@@ -122,11 +139,20 @@ public class LyricSearchTests
         Service.Song("r-river.lrc", Entry("9203", "River Run (Live)", "Cy", "00:30"));   // only a live version
         Service.Song("r-stream.lrc", Entry("9204", "Stream Bed (Live)", "Cy", "00:30"));
         Service.Song("r-other.lrc", Entry("9205", "Other Artist Song", "Dee", "00:30"));
+        Service.Song("r-long.lrc", Entry("9206", "Long Tone", "Cy", "01:01"));
         using var host = SearchHost("Cy - Near Gap", "Cy - Far Gap", "Cy - River Run", "Cy - Stream Bed (Live)", "Zed - Other Artist Song");
+        // 没放过的 MP3 按 Info 头登记的帧数（大端）算时长：tone3 的音频帧重复 20 遍 ≈ 61 s
+        byte[] mp3 = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "data", "tone3.mp3"));
+        var longMp3 = mp3.Take(0xE3).Concat(Enumerable.Repeat(mp3.Skip(0xE3), 20).SelectMany(f => f)).ToArray();
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(longMp3.AsSpan(0x42), 117 * 20);
+        File.WriteAllBytes(Path.Combine(host.MusicDir, "Cy - Long Tone.mp3"), longMp3);
         host.Cmd("key F9");
+        host.Cmd("click 重新扫描音乐目录");
+        host.Cmd("wait 0.2");
         host.Cmd("click 立即补全缺失歌词");
-        Assert.True(host.WaitOut("已排入 5 首待搜歌词"));
-        Assert.True(Game.Until(() => host.Count("自动搜歌词失败") + host.Count("已写入歌词：") >= 5, 40f), host.Out);
+        Assert.True(host.WaitOut("已排入 6 首待搜歌词"));
+        Assert.True(Game.Until(() => host.Count("自动搜歌词失败") + host.Count("已写入歌词：") >= 6, 40f), host.Out);
+        Assert.Contains("已写入歌词：Cy - Long Tone.lrc", host.Out);
         Assert.Contains("已写入歌词：Cy - Near Gap.lrc", host.Out);
         Assert.Contains("自动搜歌词失败：Cy - Far Gap.wav → 没搜到匹配的歌词", host.Out);
         Assert.Contains("自动搜歌词失败：Cy - River Run.wav → 没搜到匹配的歌词", host.Out);

@@ -42,6 +42,7 @@ namespace BigWalkRadioMusic
         static float _hostClockPos;
         static float _hostDur;
         static int _hostLrcIdx = -1;        // 房主歌词当前句
+        static bool _hostPaused;            // 房主暂停着（这期间不再收到进度，歌词停在暂停处）
         static int _playIndex = -1;
         // —— 歌词样式：房主改一下，所有人迅速对齐 ——
         static int _lastStyleBits = -1; // 上次记日志的样式值，防止重复记
@@ -339,13 +340,15 @@ namespace BigWalkRadioMusic
                 float dur = AtmosRig.Duration > 0.5f ? AtmosRig.Duration : _hostDur;
                 // Extrapolate from the last Clock message by the time since it arrived. Example:
                 // the host said 42.0 s and 1.3 s have passed, so lyrics run at 43.3 s. Once the
-                // host's duration is known, the result is held at it.
-                float pos = _hostClockPos + Mathf.Max(0f, Time.unscaledTime - _hostClockAt);
+                // host's duration is known, the result is held at it. While the host is paused the
+                // position stays where its Pause message put it.
+                float pos = _hostClockPos + (_hostPaused ? 0f : Mathf.Max(0f, Time.unscaledTime - _hostClockAt));
                 if (_hostDur > 0.5f && pos > _hostDur) pos = _hostDur;
                 Lyrics.Tick(pos, dur);
-                // Lyrics normally follow the extrapolated time. Only when the local line is two or
-                // more away from the host's line is it forced onto the host's line.
-                if (_hostLrcIdx >= 0 && Mathf.Abs(Lyrics.Index - _hostLrcIdx) >= 2)
+                // Lyrics normally follow the extrapolated time. The host's line is from its last
+                // Clock message and can only have moved on since, so only a local line two or more
+                // behind it is forced onto the host's line.
+                if (_hostLrcIdx >= 0 && _hostLrcIdx - Lyrics.Index >= 2)
                     Lyrics.SyncToIndex(_hostLrcIdx);
             }
             catch { }
@@ -1143,6 +1146,8 @@ namespace BigWalkRadioMusic
             {
                 byte sub = reader.ReadByte();
                 if (!_firstMsgLogged) { _firstMsgLogged = true; SyncTrace.W("[接收] 收到房主的第一条消息（类型 " + sub + "），通道正常"); }
+                // F11 总开关关着：房主发来的一律不收（finally 照样把消息读掉）
+                if (!IsEnabled) return;
                 // When the user refused host playback, every message is dropped here; the finally
                 // block still drains the reader.
                 if (Plugin.RecvHost != null && !Plugin.RecvHost.Value)
@@ -1271,7 +1276,8 @@ namespace BigWalkRadioMusic
                         GetInt(reader); GetInt(reader); // 只读掉；开播由收齐后本机自己决定
                         break;
                     case (byte)Msg.Stop:
-                        StopAll();
+                        // 本机在放本地歌：房主停的是它自己那首
+                        if (!_localMode) StopAll();
                         break;
                     case (byte)Msg.Style:
                     {
@@ -1314,7 +1320,7 @@ namespace BigWalkRadioMusic
                         float cpos = GetFloat(reader);
                         float cdur = GetFloat(reader);
                         int lrc = GetInt(reader);
-                        _hostClockPos = cpos; _hostClockAt = Time.unscaledTime; _hostLrcIdx = lrc; _hostDur = cdur;
+                        _hostClockPos = cpos; _hostClockAt = Time.unscaledTime; _hostLrcIdx = lrc; _hostDur = cdur; _hostPaused = false;
                         ApplyHostClock(cpos, cdur);
                         if (!_firstClockLogged)
                         {
@@ -1362,6 +1368,10 @@ namespace BigWalkRadioMusic
                     case (byte)Msg.Pause:
                     {
                         byte pst = reader.ReadByte(); float ppos = GetFloat(reader);
+                        // 本机在放本地歌：不跟房主暂停/继续
+                        if (_localMode) break;
+                        // 暂停/继续带着房主的进度：歌词从这里算起，暂停期间不往前走
+                        _hostClockPos = ppos; _hostClockAt = Time.unscaledTime; _hostPaused = pst == 1;
                         ApplyPause(pst, ppos);
                         SyncTrace.Only("[暂停] 房主" + (pst == 1 ? "暂停" : "继续") + "（" + ppos.ToString("0.0") + "s）");
                         break;

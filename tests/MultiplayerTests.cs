@@ -95,7 +95,7 @@ public class MultiplayerTests
     }
 
     [Fact]
-    public void HostStopSwitchAndPauseReachTheTeammate()
+    public void HostStopSwitchAndPauseReachTheTeammateButNotItsLocalSong()
     {
         using var host = Room("Stop Song", 30f, out _);
         HostClicks(host, "1. Stop Song");
@@ -106,15 +106,31 @@ public class MultiplayerTests
         Received("Stop Song");
         host.Cmd("key F10");
         Assert.True(Game.Until(() => !AtmosRig.Playing && !RadioSync.SurroundOn, 5f));
+        // 房主暂停着：歌词停在暂停处
+        float held = Lyrics.Progress;
+        Game.Run(1.5f);
+        Assert.Equal(held, Lyrics.Progress);
         host.Cmd("key F10");
         Assert.True(Game.Until(() => AtmosRig.Playing, 5f));
+
+        // 本机在放本地歌：房主暂停、停止的是它自己那首
+        Game.Track("Own Beat.wav", 20f);
+        Game.Play("Own Beat");
+        int paused = host.Count("全景声已关闭");
+        host.Cmd("key F10");
+        Assert.True(Game.Until(() => host.Count("全景声已关闭") > paused, 5f));
+        HostClicks(host, "■ 停止播放");
+        Game.Run(1f);
+        Assert.True(AtmosRig.Playing && RadioSync.NowPlaying == "Own Beat");
+        HostClicks(host, "1. Stop Song");
+        Received("Stop Song");
         host.Cmd("key F11");
         Assert.True(Game.Until(() => RadioSync.NowPlaying == "" && !AtmosRig.Playing, 5f));
         Leave();
     }
 
     [Fact]
-    public void TeammateSeekAndPauseMoveTheHostOnlyWhenAllowedAndRecvOffIgnoresHost()
+    public void TeammateSeekAndPauseMoveTheHostOnlyWhenAllowedAndRecvOffOrF11OffIgnoresHost()
     {
         using var host = Room("Ctl Song", 40f, out _);
         HostClicks(host, "1. Ctl Song");
@@ -149,6 +165,12 @@ public class MultiplayerTests
         Assert.Contains("房主发来的消息一律忽略", Game.Log);
         Game.Click("接收房主的歌");
         Assert.True(Plugin.RecvHost.Value);
+        // F11 总开关关着：房主点歌也不收
+        Game.Key(KeyCode.F11);
+        HostClicks(host, "1. Ctl Song");
+        Game.Run(2f);
+        Assert.Equal("", RadioSync.NowPlaying);
+        Game.Key(KeyCode.F11);
         Leave();
     }
 

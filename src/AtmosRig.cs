@@ -742,6 +742,7 @@ internal static class AtmosRig
     internal static void SelfTestBeat()
     {
         GameObject probe = null;
+        AudioClip clip = null;
         try
         {
             probe = new GameObject("BigWalkBeatProbe");
@@ -750,7 +751,7 @@ internal static class AtmosRig
             src.playOnAwake = false;
             src.volume = 0f;
             // 放一小段静音保证 FFT 有缓冲区可读
-            var clip = AudioClip.Create("beatprobe", 4410, 1, 44100, false);
+            clip = AudioClip.Create("beatprobe", 4410, 1, 44100, false);
             src.clip = clip;
             src.Play();
             var buf = new float[512];
@@ -765,8 +766,9 @@ internal static class AtmosRig
         }
         finally
         {
-            // 自检用过的物体用完即销毁
+            // 自检用过的物体和静音片段用完即销毁（销毁物体不会连带释放片段）
             try { if (probe != null) UnityEngine.Object.Destroy(probe); } catch { }
+            try { if (clip != null) UnityEngine.Object.Destroy(clip); } catch { }
         }
     }
 }

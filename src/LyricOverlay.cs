@@ -273,7 +273,7 @@ internal static class LyricOverlay
             if (a <= 0.02f) continue;
             // Each entry is tilted against the pose it was spawned from, not the current one.
             if (UseHostRef) { _refPos = t.RefPos; _refYaw = t.RefYaw; }
-            DrawWorldText(cam, t.Pos, t.Text, baseSize, a, prog, LyricColors.Main);
+            DrawWorldText(cam, t.Pos, t.Text, baseSize, a, prog, LyricColors.Main, cur);
         }
     }
 
@@ -337,7 +337,7 @@ internal static class LyricOverlay
     }
 
     private static void DrawWorldText(Camera cam, Vector3 world, string text, int baseSize,
-                                      float alpha, float prog, Color col)
+                                      float alpha, float prog, Color col, bool live = true)
     {
         float cx;
         float cy;
@@ -366,14 +366,15 @@ internal static class LyricOverlay
                 var shear = Matrix4x4.identity;
                 shear.m00 = kx;
                 shear.m01 = sh;
-                // The shear is applied about the row centre so the row does not slide sideways. It
-                // is composed onto the incoming matrix so any outer GUI scaling is kept.
-                GUI.matrix = Matrix4x4.TRS(new Vector3(cxc, cyc, 0f), Quaternion.identity, Vector3.one)
+                // The shear is applied about the row centre so the row does not slide sideways. The
+                // incoming matrix is applied after it, so any outer GUI scaling is kept and the
+                // pivot stays the row centre.
+                GUI.matrix = prev
+                             * Matrix4x4.TRS(new Vector3(cxc, cyc, 0f), Quaternion.identity, Vector3.one)
                              * shear
-                             * Matrix4x4.TRS(new Vector3(-cxc, -cyc, 0f), Quaternion.identity, Vector3.one)
-                             * prev;
+                             * Matrix4x4.TRS(new Vector3(-cxc, -cyc, 0f), Quaternion.identity, Vector3.one);
             }
-            Line(text, rect, size, col, alpha, prog);
+            Line(text, rect, size, col, alpha, prog, live);
         }
         catch
         {
@@ -407,12 +408,13 @@ internal static class LyricOverlay
             Line(next, new Rect(x, cy + lh * 0.5f + sh2 * 0.05f, w, sh2), small, main, alpha * 0.55f, -1f);
     }
 
-    private static void Line(string text, Rect r, int size, Color col, float alpha, float prog)
+    private static void Line(string text, Rect r, int size, Color col, float alpha, float prog, bool live = true)
     {
         if (alpha <= 0.01f) return;
         float beat = Plugin.LyricBeat != null ? Mathf.Clamp01(Plugin.LyricBeat.Value) : 0f;
-        // prog >= 0 marks the current line. Callers pass -1 for neighbour lines.
-        if (beat > 0.001f && prog >= 0f) // current line only — prev/next stay steady
+        // prog >= 0 marks the current line. Callers pass -1 for neighbour lines; older trail lines
+        // keep their sung colours (prog 1 or 0) with live false.
+        if (beat > 0.001f && prog >= 0f && live) // current line only — prev/next stay steady
         {
             float pulse = AtmosRig.Beat * beat;
             if (pulse > 0.001f)

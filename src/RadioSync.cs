@@ -1018,14 +1018,15 @@ namespace BigWalkRadioMusic
             catch (Exception e) { Plugin.Warn("解码异常：" + e.GetBaseException().Message); }
             // The request is released after success or failure alike, so each request is handled
             // once.
+            try { _www.Dispose(); } catch { }
             _www = null;
             _pendingPlay = false;
         }
 
         static void AbortLoad()
         {
-            // Only a finished request is disposed; the reference is dropped either way.
-            if (_www != null) { try { if (_www.isDone) _www.Dispose(); } catch { } _www = null; }
+            // An unfinished request is aborted first; either way it is disposed and dropped.
+            if (_www != null) { try { _www.Abort(); _www.Dispose(); } catch { } _www = null; }
             _pendingPlay = false;
         }
 

@@ -98,8 +98,12 @@ namespace UnityEngine.Networking
 
         private void Finish(Result r, string err)
         {
+            if (_done) return;   // an aborted request keeps its "User Aborted"
             result = r; error = err; _done = true;
         }
+
+        /// <summary>An unfinished request ends at once as failed ("User Aborted"); a finished one is left as it is.</summary>
+        public void Abort() => Finish(Result.ConnectionError, "User Aborted");
 
         public void Dispose() { }
     }

@@ -338,7 +338,7 @@ internal static class AtmosRig
         float hg     = Plugin.HeightGain != null ? Mathf.Clamp(Plugin.HeightGain.Value, 0f, 2f) : 1f;
         float lg     = Plugin.LfeGain != null ? Mathf.Clamp(Plugin.LfeGain.Value, 0f, 2f) : 1f;
         bool force2d = Plugin.Force2D != null && Plugin.Force2D.Value;
-        bool fullVol = Plugin.MovingObjects != null && Plugin.MovingObjects.Value;
+        bool movingObjects = Plugin.MovingObjects != null && Plugin.MovingObjects.Value;
 
         // ---- ① 空间化效果设置 ----
         // 基础音量只随总增益变化，不随 mix 变。
@@ -381,7 +381,7 @@ internal static class AtmosRig
         }
 
         // ---- ② 动态对象 ----
-        RefreshObjects(t, fullVol, baseV);
+        RefreshObjects(t, movingObjects, baseV);
     }
 
     /// <summary>位置。mix=0 时各声道均匀排在一圈上。</summary>

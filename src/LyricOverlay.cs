@@ -21,7 +21,7 @@ internal static class LyricOverlay
     private static bool _loggedOnce;
     private static bool _errLogged;
 
-    private static bool UseHostRef;
+    private static bool _useHostRef;
     private static Vector3 _refPos;
     private static float _refYaw;
 
@@ -111,19 +111,19 @@ internal static class LyricOverlay
         bool follow = LyricStyle.FollowView;
 
         // Use the host listener's pose as the reference when one is available.
-        UseHostRef = LyricStyle.Active && (RadioSync.HostCamValid || RadioSync.HostPoseValid);
+        _useHostRef = LyricStyle.Active && (RadioSync.HostCamValid || RadioSync.HostPoseValid);
         // TiltOf reads this reference pose. DrawTrail overwrites it per entry before drawing.
-        if (UseHostRef) { _refPos = RadioSync.HostCamPos; _refYaw = RadioSync.HostCamYaw; }
+        if (_useHostRef) { _refPos = RadioSync.HostCamPos; _refYaw = RadioSync.HostCamYaw; }
 
         // No host pose and no atmosphere geometry -> follow camera.
-        if (!AtmosRig.HasGeometry && !UseHostRef) follow = true;
+        if (!AtmosRig.HasGeometry && !_useHostRef) follow = true;
 
         // Trail mode: each line keeps its own world anchor and older lines fade out.
         if (LyricStyle.Trail) { DrawTrail(cam, hasLrc, sz, h, fwd, alpha); return; }
 
         // Anchor direction: host listener, render camera (follow) or the atmosphere rig.
         Vector3 ahead, center, side;
-        if (UseHostRef)
+        if (_useHostRef)
         {
             ahead = HostForward();
             // Follow keeps the anchor at least 1.5 m ahead and at 35% of the configured height.
@@ -216,7 +216,7 @@ internal static class LyricOverlay
             Vector3 spawn;
             Vector3 refPos;
             float refYaw;
-            if (UseHostRef)
+            if (_useHostRef)
             {
                 // Anchor the line from the host listener's pose.
                 RadioSync.Anchor an;
@@ -272,7 +272,7 @@ internal static class LyricOverlay
             float a = alpha * (cur ? 1f : lifeA);
             if (a <= 0.02f) continue;
             // Each entry is tilted against the pose it was spawned from, not the current one.
-            if (UseHostRef) { _refPos = t.RefPos; _refYaw = t.RefYaw; }
+            if (_useHostRef) { _refPos = t.RefPos; _refYaw = t.RefYaw; }
             DrawWorldText(cam, t.Pos, t.Text, baseSize, a, prog, LyricColors.Main, cur);
         }
     }
@@ -309,7 +309,7 @@ internal static class LyricOverlay
 
         Vector3 camPos;
         Vector3 camFwd;
-        if (UseHostRef) { camPos = _refPos; camFwd = ForwardOf(_refYaw); }
+        if (_useHostRef) { camPos = _refPos; camFwd = ForwardOf(_refYaw); }
         else
         {
             Transform ct;
@@ -398,14 +398,14 @@ internal static class LyricOverlay
         float w = Mathf.Min(Screen.width - 20f, 1400f);
         float x = cx - w * 0.5f;
         float lh = size * 1.42f;
-        float sh2 = small * 1.42f;
+        float smallLh = small * 1.42f;
         Color main = LyricColors.Main;
 
         if (!string.IsNullOrEmpty(prev))
-            Line(prev, new Rect(x, cy - lh * 0.5f - sh2 * 0.92f, w, sh2), small, main, alpha * 0.55f, -1f);
+            Line(prev, new Rect(x, cy - lh * 0.5f - smallLh * 0.92f, w, smallLh), small, main, alpha * 0.55f, -1f);
         Line(cur, new Rect(x, cy - lh * 0.5f, w, lh), size, main, alpha, prog);
         if (!string.IsNullOrEmpty(next))
-            Line(next, new Rect(x, cy + lh * 0.5f + sh2 * 0.05f, w, sh2), small, main, alpha * 0.55f, -1f);
+            Line(next, new Rect(x, cy + lh * 0.5f + smallLh * 0.05f, w, smallLh), small, main, alpha * 0.55f, -1f);
     }
 
     private static void Line(string text, Rect r, int size, Color col, float alpha, float prog, bool live = true)

@@ -196,7 +196,7 @@ namespace BigWalkRadioMusic
             catch (Exception e) { err = e.GetBaseException().Message; }
             // The stage is read before Dispose so the switch and the give-up flag still know which
             // step produced this response.
-            Stage done2 = _stage;
+            Stage doneStage = _stage;
             Dispose();
 
             if (!ok)
@@ -218,7 +218,7 @@ namespace BigWalkRadioMusic
 
             _retry = 0;
             _retryPending = false;
-            switch (done2)
+            switch (doneStage)
             {
                 case Stage.Search: OnSearch(text); break;
                 case Stage.Krcs: OnKrcs(text); break;
@@ -502,10 +502,10 @@ namespace BigWalkRadioMusic
                 return;
             }
             // 没分隔符：「01.Title」「01-Title」 —— 把开头的序号剥掉
-            int i2 = 0;
-            while (i2 < stem.Length && char.IsDigit(stem[i2])) i2++;
-            if (i2 > 0 && i2 < stem.Length && (stem[i2] == '.' || stem[i2] == '-' || stem[i2] == '_' || stem[i2] == ' ' || stem[i2] == '、'))
-                title = stem.Substring(i2 + 1).Trim();
+            int i = 0;
+            while (i < stem.Length && char.IsDigit(stem[i])) i++;
+            if (i > 0 && i < stem.Length && (stem[i] == '.' || stem[i] == '-' || stem[i] == '_' || stem[i] == ' ' || stem[i] == '、'))
+                title = stem.Substring(i + 1).Trim();
         }
 
         // 这段歌词是不是「纯音乐 / 没有人声」—— 是的话就不拿

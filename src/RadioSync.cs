@@ -1090,7 +1090,7 @@ namespace BigWalkRadioMusic
                     case (byte)Msg.Ack:
                         int hash = GetInt(reader);
                         int rcount = GetInt(reader);
-                        int recv = GetInt(reader);
+                        int prefix = GetInt(reader);
                         int miss = reader.ReadByte();
                         // Acks carrying another song's hash, such as late replies for the previous
                         // track, are ignored entirely. They cannot move the window or trigger
@@ -1098,11 +1098,11 @@ namespace BigWalkRadioMusic
                         if (hash == _sendHash)
                         {
                             _lastAckAt = Time.unscaledTime;
-                            if (!_anyAck) { _anyAck = true; SyncTrace.W("[下发] 收到客户端回执（已收 " + rcount + " / 前缀 " + recv + " 块），滑动窗口生效（最多领先 " + WindowBlocks + I18n.T(" 块）", " chunks)")); }
+                            if (!_anyAck) { _anyAck = true; SyncTrace.W("[下发] 收到客户端回执（已收 " + rcount + " / 前缀 " + prefix + " 块），滑动窗口生效（最多领先 " + WindowBlocks + I18n.T(" 块）", " chunks)")); }
                             if (rcount > _peerCount) _peerCount = rcount;
                             if (rcount > 0 && !_chunkOk) { _chunkOk = true; SyncTrace.W("[下发] 音频块通道确认可用（通道 " + _chunkCh + "）"); }
-                            if (recv > _peerAck) { _peerAck = recv; _lastContigAt = Time.unscaledTime; }
-                            else if (recv < _peerAck - 512) _peerAck = recv; // 对方重启
+                            if (prefix > _peerAck) { _peerAck = prefix; _lastContigAt = Time.unscaledTime; }
+                            else if (prefix < _peerAck - 512) _peerAck = prefix; // 对方重启
                             // A client never lists more than 24 gaps, so a count above 64 is
                             // treated as garbage and nothing is resent. The unread index bytes are
                             // consumed by DrainReader in the finally block.

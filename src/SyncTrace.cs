@@ -21,7 +21,7 @@ namespace BigWalkRadioMusic
         /// </summary>
         private static bool _dead;
 
-        internal static string Path_
+        internal static string LogPath
         {
             get
             {
@@ -52,7 +52,7 @@ namespace BigWalkRadioMusic
             if (_dead) return;
             try
             {
-                string path = Path_;
+                string path = LogPath;
                 // If resolving the path threw, _path stays null and nothing is written, but _dead
                 // is not set, so the next call retries.
                 if (string.IsNullOrEmpty(path)) return;

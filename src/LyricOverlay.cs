@@ -38,8 +38,7 @@ internal static class LyricOverlay
 
     private static GUIStyle Style(int size)
     {
-        GUIStyle st;
-        if (_cache.TryGetValue(size, out st) && st != null) return st;
+        if (_cache.TryGetValue(size, out GUIStyle st) && st != null) return st;
         if (_cache.Count > 120) _cache.Clear();
         st = new GUIStyle(GUI.skin.label);
         st.fontSize = Mathf.Clamp(size, 8, 96);
@@ -94,9 +93,8 @@ internal static class LyricOverlay
         // Screen overlay: stacked Prev/Cur/Next, no world anchor.
         if (!LyricStyle.World)
         {
-            float tr = LyricStyle.OffsetX;
             // Screen mode scales OffsetX by 40 px per unit. Y is a fraction of the screen height.
-            DrawStack(prev, cur, next, Screen.width * 0.5f + tr * 40f, Screen.height * LyricStyle.Y, sz, 1f, alpha, prog);
+            DrawStack(prev, cur, next, Screen.width * 0.5f + LyricStyle.OffsetX * 40f, Screen.height * LyricStyle.Y, sz, 1f, alpha, prog);
             return;
         }
 
@@ -172,11 +170,8 @@ internal static class LyricOverlay
         }
 
         // Single-anchor mode: the Prev/Cur/Next stack projected from the world anchor.
-        float sx;
-        float sy;
-        float scale;
         // A point behind, too close or far off screen draws nothing this frame.
-        if (!Project(cam, center, out sx, out sy, out scale)) return;
+        if (!Project(cam, center, out float sx, out float sy, out float scale)) return;
         DrawStack(prev, cur, next, sx, sy, sz, scale, alpha, prog);
     }
 
@@ -231,12 +226,10 @@ internal static class LyricOverlay
             else
             {
                 // Anchor ahead of the camera on the level horizon, independent of head pitch.
-                Vector3 ahead;
-                ahead = new Vector3(ct.forward.x, 0f, ct.forward.z);
+                Vector3 ahead = new Vector3(ct.forward.x, 0f, ct.forward.z);
                 if (ahead.sqrMagnitude < 0.01f) ahead = ct.forward;
                 ahead.Normalize();
-                Vector3 rt;
-                rt = new Vector3(ahead.z, 0f, -ahead.x);
+                Vector3 rt = new Vector3(ahead.z, 0f, -ahead.x);
                 spawn = ct.position + ahead * Mathf.Max(1.5f, fwd) + new Vector3(0f, h, 0f)
                         + rt * LyricStyle.OffsetX;
                 refPos = ct.position;
@@ -339,10 +332,7 @@ internal static class LyricOverlay
     private static void DrawWorldText(Camera cam, Vector3 world, string text, int baseSize,
                                       float alpha, float prog, Color col, bool live = true)
     {
-        float cx;
-        float cy;
-        float scale;
-        if (string.IsNullOrEmpty(text) || !Project(cam, world, out cx, out cy, out scale)) return;
+        if (string.IsNullOrEmpty(text) || !Project(cam, world, out float cx, out float cy, out float scale)) return;
 
         // Size is clamped to 9..96 after perspective scaling.
         int size = Mathf.Clamp(Mathf.RoundToInt(baseSize * scale), 9, 96);
@@ -350,9 +340,7 @@ internal static class LyricOverlay
         float h = size * 1.42f;
         var rect = new Rect(cx - w * 0.5f, cy - h * 0.5f, w, h);
 
-        float kx;
-        float sh;
-        TiltOf(cam, world, out kx, out sh);
+        TiltOf(cam, world, out float kx, out float sh);
         // The finally block restores this matrix even when drawing throws.
         var prev = GUI.matrix;
         bool tilted = Mathf.Abs(kx - 1f) > 0.01f || Mathf.Abs(sh) > 0.005f;

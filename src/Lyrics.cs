@@ -248,8 +248,7 @@ internal static class Lyrics
             {
                 int close = line.IndexOf(']', p);
                 if (close < 0) break;
-                float sec;
-                if (TryParseTag(line.Substring(p + 1, close - p - 1), out sec)) stamps.Add(sec);
+                if (TryParseTag(line.Substring(p + 1, close - p - 1), out float sec)) stamps.Add(sec);
                 p = close + 1;
             }
             string text = p > 0 ? line.Substring(p).Trim() : "";
@@ -280,13 +279,11 @@ internal static class Lyrics
         if (string.IsNullOrEmpty(tag)) return false;
         int colon = tag.IndexOf(':');
         if (colon <= 0) return false;
-        int m;
-        if (!int.TryParse(tag.Substring(0, colon), out m)) return false;
-        float s;
+        if (!int.TryParse(tag.Substring(0, colon), out int m)) return false;
         // Colons after the minutes become a decimal point, so "01:23:45" and "01:23.45" both give
         // 83.45 s.
         string rest = tag.Substring(colon + 1).Replace('：', ':').Replace(':', '.');
-        if (!float.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out s)) return false;
+        if (!float.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out float s)) return false;
         sec = m * 60f + s;
         return true;
     }

@@ -86,8 +86,7 @@ namespace BigWalkRadioMusic
                 for (int i = 0; i < _queue.Count; i++)
                     if (_queue[i].AudioPath == full) return;                    // 已经在排队
 
-                string artist, title;
-                SplitName(Path.GetFileNameWithoutExtension(full), out artist, out title);
+                SplitName(Path.GetFileNameWithoutExtension(full), out string artist, out string title);
                 _queue.Add(new Job
                 {
                     AudioPath = full, LrcPath = lrcPath,
@@ -109,7 +108,7 @@ namespace BigWalkRadioMusic
                     string p = all[i];
                     string lrc = Path.ChangeExtension(p, ".lrc");
                     if (File.Exists(lrc)) continue;
-                    float d = AudioMeta.Duration(p); Request(p, d); queued++;
+                    Request(p, AudioMeta.Duration(p)); queued++;
                 }
             }
             catch (Exception e) { Plugin.Warn("批量补词失败：" + e.GetBaseException().Message); }
@@ -479,7 +478,7 @@ namespace BigWalkRadioMusic
                 if (ch == ')' || ch == '）' || ch == ']' || ch == '】') { if (depth > 0) depth--; continue; }
                 if (depth <= 0) sb.Append(ch);
             }
-            String r = sb.ToString().Trim();
+            string r = sb.ToString().Trim();
             // If everything is bracketed, e.g. "【Live】", the trimmed original is searched rather
             // than an empty keyword. Curly braces are kept here, unlike in Norm.
             return r.Length > 0 ? r : s.Trim();

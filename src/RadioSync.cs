@@ -695,7 +695,6 @@ namespace BigWalkRadioMusic
                 // 缓存命中后的几秒内每 0.5s 补发一次「已收齐」回执
                 if (_skipHash != 0 && now < _skipAckUntil && now >= _nextSkipAckAt) { _nextSkipAckAt = now + 0.5f; SendSkipAck(); }
                 if (_incoming.Count == 0) return;
-                float now2 = Time.unscaledTime;
                 bool dropped = false;
 
                 foreach (var kv in _incoming)
@@ -704,19 +703,19 @@ namespace BigWalkRadioMusic
                     if (inc == null || inc.Got == null) continue;
                     if (inc.Count < inc.Got.Length)
                     {
-                        if (now2 >= _nextRecvLogAt)
+                        if (now >= _nextRecvLogAt)
                         {
-                            _nextRecvLogAt = now2 + 2.5f;
+                            _nextRecvLogAt = now + 2.5f;
                             int per = Math.Max(0, inc.Count - _lastChunkCount);
                             _lastChunkCount = inc.Count;
                             int pct = Mathf.Clamp(Mathf.RoundToInt(inc.Count * 100f / inc.Got.Length), 0, 100);
                             SyncTrace.W("[接收] " + pct + "%（" + inc.Count + "/" + inc.Got.Length + " 块，缺 " + (inc.Got.Length - inc.Count) + "，最近 2.5s 收到 " + per + " 块，回执 " + _ackSent + " 次）");
                         }
                         // 回执：按时重发
-                        if (now2 >= _nextAckAt) { _nextAckAt = now2 + 0.12f; SendAck(inc); }
+                        if (now >= _nextAckAt) { _nextAckAt = now + 0.12f; SendAck(inc); }
                         // The 40-second limit runs from the last stored chunk, or from FileStart,
                         // not from the start of the transfer. A slow but moving download is kept.
-                        if (now2 - _lastChunkAt > 40f)
+                        if (now - _lastChunkAt > 40f)
                         {
                             Plugin.Warn("[接收] 40 秒没有任何进展，放弃这一首：" + inc.Name + "（缺 " + (inc.Got.Length - inc.Count) + I18n.T(" 块）", " chunks)"));
                             SyncTrace.W("[接收] 放弃：" + inc.Name);
@@ -809,11 +808,11 @@ namespace BigWalkRadioMusic
                 var conns = NetworkServer.connections;
                 if (conns == null || conns.Count == 0) return false;
                 NetworkConnection local = null;
-                try { local = (NetworkConnection)NetworkServer.localConnection; } catch { }
+                try { local = NetworkServer.localConnection; } catch { }
                 var e = conns.GetEnumerator();
                 while (e.MoveNext())
                 {
-                    var c = (NetworkConnection)e.Current.Value;
+                    var c = e.Current.Value;
                     if (c == null) continue;
                     if (local != null && c == local) continue;
                     if (local != null)
@@ -834,7 +833,7 @@ namespace BigWalkRadioMusic
             {
                 var conns = NetworkServer.connections;
                 NetworkConnection local = null;
-                try { local = (NetworkConnection)NetworkServer.localConnection; } catch { }
+                try { local = NetworkServer.localConnection; } catch { }
                 var sb = new System.Text.StringBuilder();
                 sb.Append("[联机] ").Append(where).Append('：')
                   .Append("connections=").Append(conns == null ? "null" : conns.Count.ToString())
@@ -846,7 +845,7 @@ namespace BigWalkRadioMusic
                     {
                         var kv = e.Current;
                         sb.Append(" {key=").Append(kv.Key);
-                        var c = (NetworkConnection)kv.Value;
+                        var c = kv.Value;
                         sb.Append(" id=").Append(c == null ? "null" : c.connectionId.ToString());
                         try { sb.Append(" ready=").Append(c != null && c.isReady); } catch { }
                         sb.Append('}');
@@ -1224,8 +1223,7 @@ namespace BigWalkRadioMusic
                         // message then consumes exactly its declared bytes, even when the chunk is
                         // thrown away for a cached song, an unknown hash or a bad index.
                         var src = reader.ReadBytes(n); // 负载先读出来，不管收不收
-                        Incoming inc;
-                        if (hash == _skipHash || !_incoming.TryGetValue(hash, out inc) || idx < 0 || idx >= inc.Got.Length)
+                        if (hash == _skipHash || !_incoming.TryGetValue(hash, out Incoming inc) || idx < 0 || idx >= inc.Got.Length)
                         {
                             if (hash == _skipHash && !_dropChunksLogged)
                             {
@@ -1266,8 +1264,7 @@ namespace BigWalkRadioMusic
                         // no open Incoming entry, such as a cached song, is read and discarded.
                         if (n <= 0 || n > 8000) break;
                         byte[] t = reader.ReadBytes(n);
-                        Incoming inc;
-                        if (t != null && _incoming.TryGetValue(hash, out inc)) inc.Lrc = Encoding.UTF8.GetString(t);
+                        if (t != null && _incoming.TryGetValue(hash, out Incoming inc)) inc.Lrc = Encoding.UTF8.GetString(t);
                         break;
                     }
                     case (byte)Msg.Play:
@@ -1700,12 +1697,12 @@ namespace BigWalkRadioMusic
                 var conns = NetworkServer.connections;
                 if (conns == null) return 0;
                 NetworkConnection local = null;
-                try { local = (NetworkConnection)NetworkServer.localConnection; } catch { }
+                try { local = NetworkServer.localConnection; } catch { }
                 int n = 0;
                 var e = conns.GetEnumerator();
                 while (e.MoveNext())
                 {
-                    var c = (NetworkConnection)e.Current.Value;
+                    var c = e.Current.Value;
                     if (c == null) continue;
                     if (local != null)
                     {
@@ -1875,12 +1872,12 @@ namespace BigWalkRadioMusic
             var conns = NetworkServer.connections;
             if (conns == null) return;
             NetworkConnection local = null;
-            try { local = (NetworkConnection)NetworkServer.localConnection; } catch { }
+            try { local = NetworkServer.localConnection; } catch { }
             var e = conns.GetEnumerator();
             while (e.MoveNext())
             {
                 var kv = e.Current;
-                var c = (NetworkConnection)kv.Value;
+                var c = kv.Value;
                 if (c == null) continue;
                 // The host's own connection is skipped by reference and, below, by connectionId.
                 // It is still filtered when the reference comparison does not match.

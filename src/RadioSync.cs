@@ -1065,7 +1065,7 @@ namespace BigWalkRadioMusic
 
         enum Msg : byte { FileStart = 1, Chunk = 2, Play = 3, Stop = 4, Pose = 5, Lrc = 6, Style = 7, Clock = 8, Seek = 9, Anchor = 10, Pause = 11, CamPose = 12, Ack = 14 }
 
-        static void PutMsgId(NetworkWriter w) { w.WriteByte(0x2B); w.WriteByte(0xC4); }
+        static void PutMsgId(NetworkWriter w) { w.WriteByte((byte)(MsgId & 0xFF)); w.WriteByte((byte)(MsgId >> 8)); }
 
         static void OnServerData(NetworkConnection conn, NetworkReader reader, int channel)
         {

@@ -363,7 +363,7 @@ namespace BigWalkRadioMusic
             if (_prevStyle == null)
             {
                 _prevStyle = new GUIStyle(GUI.skin.label);
-                _prevStyle.fontSize = PanelRad;
+                _prevStyle.fontSize = 22;
                 _prevStyle.richText = true;
                 _prevStyle.alignment = TextAnchor.MiddleLeft;
                 _prevStyle.padding = new RectOffset(4, 4, 2, 2);
@@ -645,14 +645,14 @@ namespace BigWalkRadioMusic
                 UiHelpers.ColorPicker(I18n.T("正文", "Body"), Plugin.LyricColor);
                 // Only at picker value 9 do the raw R/G/B sliders appear. The same rule applies to
                 // the sung and gradient colours below.
-                if (Plugin.LyricColor.Value == 9)
+                if (Plugin.LyricColor.Value == LyricColors.Custom)
                 {
                     UiHelpers.Slider(I18n.T("  正文 R", "  Body R"), Plugin.LyricColorR, 0f, 1f, "0.00");
                     UiHelpers.Slider(I18n.T("  正文 G", "  Body G"), Plugin.LyricColorG, 0f, 1f, "0.00");
                     UiHelpers.Slider(I18n.T("  正文 B", "  Body B"), Plugin.LyricColorB, 0f, 1f, "0.00");
                 }
                 UiHelpers.ColorPicker(I18n.T("滚动（已唱）", "Scrolled (sung)"), Plugin.LyricSungColor);
-                if (Plugin.LyricSungColor.Value == 9)
+                if (Plugin.LyricSungColor.Value == LyricColors.Custom)
                 {
                     UiHelpers.Slider(I18n.T("  滚动 R", "  Scrolled R"), Plugin.LyricSungR, 0f, 1f, "0.00");
                     UiHelpers.Slider(I18n.T("  滚动 G", "  Scrolled G"), Plugin.LyricSungG, 0f, 1f, "0.00");
@@ -664,7 +664,7 @@ namespace BigWalkRadioMusic
                 if (newGrad)
                 {
                     UiHelpers.ColorPicker(I18n.T("渐变到", "Gradient to"), Plugin.LyricGradColor);
-                    if (Plugin.LyricGradColor.Value == 9)
+                    if (Plugin.LyricGradColor.Value == LyricColors.Custom)
                     {
                         UiHelpers.Slider(I18n.T("  渐变 R", "  Gradient R"), Plugin.LyricGradR, 0f, 1f, "0.00");
                         UiHelpers.Slider(I18n.T("  渐变 G", "  Gradient G"), Plugin.LyricGradG, 0f, 1f, "0.00");

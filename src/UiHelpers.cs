@@ -52,7 +52,7 @@ namespace BigWalkRadioMusic
             }
             GUILayout.BeginHorizontal();
             Text(label + "：", 170f);
-            for (int i = 0; i <= 9; i++)
+            for (int i = 0; i <= LyricColors.Custom; i++)
             {
                 bool sel = ce.Value == i;
                 // Each swatch reserves 30x24. The selection frame reaches 3 px beyond that, and
@@ -62,14 +62,14 @@ namespace BigWalkRadioMusic
                     TexProbe.Fill(new Rect(hit.x - 3f, hit.y - 3f, hit.width + 6f, hit.height + 6f),
                                                   new Color(0.92f, 0.96f, 1f));
                 // Index 9 is the custom entry, so it shows grey instead of a palette colour.
-                var fillCol = (i == 9) ? new Color(0.45f, 0.45f, 0.45f) : LyricColors.At(i);
+                var fillCol = (i == LyricColors.Custom) ? new Color(0.45f, 0.45f, 0.45f) : LyricColors.At(i);
                 TexProbe.Fill(new Rect(hit.x + 1f, hit.y + 1f, hit.width - 2f, hit.height - 2f), fillCol); // 内缩 1px 的纯色方块
                 // The button is drawn after the fills with GUIStyle.none, so it stays invisible
                 // and only takes the click. Clicking the swatch that is already selected neither
                 // writes nor saves.
                 if (GUI.Button(hit, "", GUIStyle.none) && ce.Value != i)
                 { ce.Value = i; Plugin.SaveConfig(); }
-                if (i == 9)
+                if (i == LyricColors.Custom)
                 {
                     var prev = GUI.contentColor;
                     GUI.contentColor = RadioUI.TextCol;
@@ -79,7 +79,7 @@ namespace BigWalkRadioMusic
             }
             // Clamped so an out-of-range saved value still shows a name (for example, 12 shows
             // entry 9). Names needs at least ten entries.
-            Text(LyricColors.Names[Mathf.Clamp(ce.Value, 0, 9)]);
+            Text(LyricColors.Names[Mathf.Clamp(ce.Value, 0, LyricColors.Custom)]);
             GUILayout.EndHorizontal();
         }
 

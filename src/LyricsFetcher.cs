@@ -193,8 +193,8 @@ namespace BigWalkRadioMusic
                 else err = _web.error;
             }
             catch (Exception e) { err = e.GetBaseException().Message; }
-            // The stage is read before Dispose so the switch and the give-up flag still know which
-            // step produced this response.
+            // The stage is read before Dispose so the switch below still knows which step produced
+            // this response.
             Stage doneStage = _stage;
             Dispose();
 

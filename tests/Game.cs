@@ -106,14 +106,19 @@ static class Game
         }
     }
 
-    /// <summary>Runs example/GameHost with the given stdin lines and returns what it printed.</summary>
-    public static string Host(string game, string stdin, string extraArgs = "", int timeoutMs = 60000)
+    /// <summary>Start info for example/GameHost (built beside the tests) on a game folder, stdin and stdout redirected.</summary>
+    public static ProcessStartInfo HostStart(string game, string extraArgs)
     {
         string cfg = AppContext.BaseDirectory.Contains("Release") ? "Release" : "Debug";
         string dll = Path.Combine(RepoRoot, "example", "GameHost", "bin", cfg, "net10.0", "GameHost.dll");
-        var psi = new ProcessStartInfo("dotnet", $"\"{dll}\" --game \"{game}\" {extraArgs}")
+        return new ProcessStartInfo("dotnet", $"\"{dll}\" --game \"{game}\" {extraArgs}")
         { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false, StandardOutputEncoding = Encoding.UTF8 };
-        using var p = Process.Start(psi);
+    }
+
+    /// <summary>Runs example/GameHost with the given stdin lines and returns what it printed.</summary>
+    public static string Host(string game, string stdin, string extraArgs = "", int timeoutMs = 60000)
+    {
+        using var p = Process.Start(HostStart(game, extraArgs));
         var output = p.StandardOutput.ReadToEndAsync();
         p.StandardInput.Write(stdin);
         p.StandardInput.Close();

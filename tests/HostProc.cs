@@ -26,10 +26,7 @@ sealed class HostProc : IDisposable
     {
         Directory.CreateDirectory(MusicDir);
         prepare?.Invoke(this);
-        string cfg = AppContext.BaseDirectory.Contains("Release") ? "Release" : "Debug";
-        string dll = Path.Combine(Game.RepoRoot, "example", "GameHost", "bin", cfg, "net10.0", "GameHost.dll");
-        var psi = new ProcessStartInfo("dotnet", $"\"{dll}\" --game \"{GameDir}\" {args}")
-        { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false, StandardOutputEncoding = Encoding.UTF8 };
+        var psi = Game.HostStart(GameDir, args);
         foreach (var kv in env ?? new Dictionary<string, string>()) psi.Environment[kv.Key] = kv.Value;
         _p = Process.Start(psi);
         _p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_out) _out.AppendLine(e.Data); };
